@@ -1,0 +1,50 @@
+using HarmonyLib;
+using HexDvergrAllies.Core.Companions;
+
+namespace HexDvergrAllies.Patches.Companions
+{
+    [HarmonyPatch]
+    internal static class DvergrCompanionPortalTeleportPatch
+    {
+        [HarmonyPatch(
+            typeof(Player),
+            nameof(Player.TeleportTo))]
+        [HarmonyPostfix]
+        private static void TeleportToPostfix(
+            Player __instance,
+            bool __result)
+        {
+            // __result reports whether the teleport actually started.
+            DvergrCompanionPortalRelocationManager
+                .BeginTeleport(
+                    __instance,
+                    __result);
+        }
+
+        [HarmonyPatch(
+            typeof(Player),
+            nameof(Player.UpdateTeleport))]
+        [HarmonyPrefix]
+        private static void UpdateTeleportPrefix(
+            Player __instance,
+            out bool __state)
+        {
+            // Records the teleport state before the update, so the postfix can see it change.
+            __state = __instance.IsTeleporting();
+        }
+
+        [HarmonyPatch(
+            typeof(Player),
+            nameof(Player.UpdateTeleport))]
+        [HarmonyPostfix]
+        private static void UpdateTeleportPostfix(
+            Player __instance,
+            bool __state)
+        {
+            DvergrCompanionPortalRelocationManager
+                .CompleteTeleport(
+                    __instance,
+                    __state);
+        }
+    }
+}

@@ -1,0 +1,101 @@
+using HarmonyLib;
+using HexDvergrAllies.Core.Companions;
+using HexDvergrAllies.Core.Trading;
+using UnityEngine;
+
+namespace HexDvergrAllies.Patches;
+
+/// <summary>
+/// Client affordability preview for Dvergr trader purchases.
+///
+/// This patch reads only the current price snapshot. It never mutates inventory and treats
+/// missing price data as unaffordable.
+/// </summary>
+[HarmonyPatch(typeof(StoreGui), "CanAfford")]
+internal static class StoreGuiCanAffordPatch
+{
+    /// <summary>
+    /// Replaces vanilla affordability for Dvergr Extractors, Forge Pact, and imported Flametal.
+    /// Soft tissue still uses vanilla Coins affordability.
+    /// </summary>
+    private static void Postfix(
+        Trader ___m_trader,
+        Trader.TradeItem ___m_selectedItem,
+        ref bool __result)
+    {
+        // Non-Dvergr traders keep vanilla's result.
+        if (!___m_trader || !DvergrTraderManager.IsDvergrTrader(___m_trader))
+        {
+            return;
+        }
+
+        if (___m_selectedItem == null)
+        {
+            // With nothing selected, nothing is affordable.
+            __result = false;
+            return;
+        }
+
+        if (DvergrTraderManager.IsForgePact(___m_selectedItem))
+        {
+            // Forge Pact bypasses the server price table.
+            __result = DvergrTraderManager.CanAffordForgePact(
+                Player.m_localPlayer,
+                ___m_trader.GetComponent<Character>());
+            return;
+        }
+
+        if (DvergrTraderManager.IsAshlandsFlametal(___m_selectedItem))
+        {
+            // Flametal is paid for with Molten Cores.
+            __result = DvergrTraderManager.CanAffordAshlandsFlametal(Player.m_localPlayer);
+            return;
+        }
+
+        if (___m_selectedItem.m_prefab.gameObject.name == "Softtissue")
+        {
+            // Coins are ordinary vanilla inventory currency and use the original game rules.
+            return;
+        }
+
+        // Every remaining Dvergr item is priced as an Extractor.
+        __result = CanAffordExtractor();
+    }
+
+    /// <summary>
+    /// Returns whether the local inventory can satisfy the current Dvergr Extractor payment.
+    /// </summary>
+    /// <returns>True only when a payment trophy and enough sap are present.</returns>
+    internal static bool CanAffordExtractor()
+    {
+        // Before the first price snapshot arrives, Extractors count as unaffordable.
+        if (!DvergrTradeRpcManager.HasCurrentPrice || !Player.m_localPlayer)
+        {
+            return false;
+        }
+
+        Inventory inventory = Player.m_localPlayer.GetInventory();
+        string trophyName = DvergrTraderManager.GetPaymentTrophy(inventory);
+        GameObject itemPrefab = ObjectDB.instance.GetItemPrefab("Sap");
+        if (!itemPrefab)
+        {
+            return false;
+        }
+
+        ItemDrop resin = itemPrefab.GetComponent<ItemDrop>();
+        if (!resin)
+        {
+            return false;
+        }
+
+        // CountItems matches on the shared display token, so the token is read from the Sap prefab
+        // rather than using its object name.
+        string resinName = resin.m_itemData.m_shared.m_name;
+
+        // Needs both a trophy and enough sap. With a sap cost of 3 and 2 sap held, this is false;
+        // with a cost of 0, a trophy alone is enough.
+        return trophyName != null
+            && inventory.CountItems(resinName, -1, true)
+               >= DvergrTradeRpcManager.CurrentSapCost;
+    }
+}

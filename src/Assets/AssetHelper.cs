@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace HexDvergrAllies.Assets;
 
-internal static class AssetHelper
+internal static partial class AssetHelper
 {
     internal static Sprite DvergrPortrait { get; private set; }
 

@@ -6,7 +6,7 @@ namespace HexDvergrAllies.Core
     /// <summary>
     /// Prefab names are compared as exact, case-sensitive strings.
     /// </summary>
-    internal static class PrefabHelper
+    internal static partial class PrefabHelper
     {
         internal const string Coins = "Coins";
 

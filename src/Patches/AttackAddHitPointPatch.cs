@@ -30,7 +30,7 @@ namespace HexDvergrAllies.Patches
                 return true;
             }
 
-            if (target.GetFaction() == Character.Faction.Dvergr)
+            if (target.GetFaction() == Character.Faction.Dverger)
             {
                 return false;
             }

@@ -119,7 +119,7 @@ namespace HexDvergrAllies.Patches
 			var character = target.GetComponent<Character>();
 
 			return character != null
-				&& character.GetFaction() == Character.Faction.Dvergr;
+				&& character.GetFaction() == Character.Faction.Dverger;
 		}
 	}
 }

@@ -18,7 +18,7 @@ namespace HexDvergrAllies.Patches
             Character b,
             ref bool __result)
         {
-            if (__result || a == null || b == null || a == b || a.GetFaction() != Character.Faction.Dvergr || b.GetFaction() != Character.Faction.Boss || !DvergrCompanionState.IsHired(a) || b.IsDead() || b.m_aiSkipTarget)
+            if (__result || a == null || b == null || a == b || a.GetFaction() != Character.Faction.Dverger || b.GetFaction() != Character.Faction.Boss || !DvergrCompanionState.IsHired(a) || b.IsDead() || b.m_aiSkipTarget)
             {
                 return;
             }

@@ -30,9 +30,9 @@ internal static class BaseAIIsEnemyPatch
         }
 
         bool hostileMobVersusDvergr =
-            a.GetFaction() == Character.Faction.Dvergr
+            a.GetFaction() == Character.Faction.Dverger
             && b.IsPlayer()
-            || b.GetFaction() == Character.Faction.Dvergr
+            || b.GetFaction() == Character.Faction.Dverger
             && a.IsPlayer();
 
         if (!hostileMobVersusDvergr)

@@ -16,7 +16,7 @@ internal static class CharacterAwakePatch
     /// </summary>
     private static void Postfix(Character __instance)
     {
-        if (__instance.GetFaction() != Character.Faction.Dvergr)
+        if (__instance.GetFaction() != Character.Faction.Dverger)
         {
             return;
         }

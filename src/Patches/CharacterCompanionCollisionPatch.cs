@@ -22,7 +22,7 @@ internal static class CharacterCompanionCollisionPatch
     private static void Postfix(Character __instance)
     {
         Player localPlayer = Player.m_localPlayer;
-        if (!localPlayer || __instance == localPlayer || __instance.GetFaction() != Character.Faction.Dvergr)
+        if (!localPlayer || __instance == localPlayer || __instance.GetFaction() != Character.Faction.Dverger)
         {
             return;
         }

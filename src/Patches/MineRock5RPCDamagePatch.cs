@@ -45,7 +45,7 @@ internal static class MineRock5RPCDamagePatch
                 continue;
             }
 
-            if (area.m_ownerFaction != Character.Faction.Dvergr)
+            if (area.m_ownerFaction != Character.Faction.Dverger)
             {
                 break;
             }

@@ -66,13 +66,14 @@ namespace HexDvergrAllies.Patches
                 return false;
             }
 
-            // A shortcut or alt press is left to companion handling, so no trade opens.
+            // A shortcut press offers to break the pact; neither it nor an alt press opens a trade.
             if (
                 HexDvergrAlliesConfiguration
                     .CompanionInteractionShortcut
                     .Value
                     .IsPressed())
             {
+                HandleCompanionInteraction(__instance, character);
                 return false;
             }
 

@@ -11,56 +11,8 @@ namespace HexDvergrAllies.Patches;
 /// This patch reads only the current price snapshot. It never mutates inventory and treats
 /// missing price data as unaffordable.
 /// </summary>
-[HarmonyPatch(typeof(StoreGui), "CanAfford")]
-internal static class StoreGuiCanAffordPatch
+internal static partial class StoreGuiCanAffordPatch
 {
-    /// <summary>
-    /// Replaces vanilla affordability for Dvergr Extractors, Forge Pact, and imported Flametal.
-    /// Soft tissue still uses vanilla Coins affordability.
-    /// </summary>
-    private static void Postfix(
-        Trader ___m_trader,
-        Trader.TradeItem ___m_selectedItem,
-        ref bool __result)
-    {
-        // Non-Dvergr traders keep vanilla's result.
-        if (!___m_trader || !DvergrTraderManager.IsDvergrTrader(___m_trader))
-        {
-            return;
-        }
-
-        if (___m_selectedItem == null)
-        {
-            // With nothing selected, nothing is affordable.
-            __result = false;
-            return;
-        }
-
-        if (DvergrTraderManager.IsForgePact(___m_selectedItem))
-        {
-            // Forge Pact bypasses the server price table.
-            __result = DvergrTraderManager.CanAffordForgePact(
-                Player.m_localPlayer,
-                ___m_trader.GetComponent<Character>());
-            return;
-        }
-
-        if (DvergrTraderManager.IsAshlandsFlametal(___m_selectedItem))
-        {
-            // Flametal is paid for with Molten Cores.
-            __result = DvergrTraderManager.CanAffordAshlandsFlametal(Player.m_localPlayer);
-            return;
-        }
-
-        if (___m_selectedItem.m_prefab.gameObject.name == "Softtissue")
-        {
-            // Coins are ordinary vanilla inventory currency and use the original game rules.
-            return;
-        }
-
-        // Every remaining Dvergr item is priced as an Extractor.
-        __result = CanAffordExtractor();
-    }
 
     /// <summary>
     /// Returns whether the local inventory can satisfy the current Dvergr Extractor payment.

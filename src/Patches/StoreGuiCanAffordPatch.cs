@@ -4,7 +4,7 @@ using HexDvergrAllies.Core.Trading;
 namespace HexDvergrAllies.Patches
 {
     [HarmonyPatch(typeof(StoreGui), nameof(StoreGui.CanAfford))]
-    internal static class StoreGuiCanAffordPatch
+    internal static partial class StoreGuiCanAffordPatch
     {
         /// <summary>
         /// Lets Dvergr trade rules adjust the vanilla affordability result. __0 is the item being

@@ -15,8 +15,7 @@ namespace HexDvergrAllies.Patches;
 /// This patch changes labels, prices, icons, and affordability feedback only. It never changes
 /// inventory.
 /// </summary>
-[HarmonyPatch(typeof(StoreGui))]
-internal static class StoreGuiDvergrDisplayPatch
+internal static partial class StoreGuiDvergrDisplayPatch
 {
     /// <summary>
     /// Accessors for Valheim's private StoreGui fields.
@@ -47,92 +46,6 @@ internal static class StoreGuiDvergrDisplayPatch
     private static Heightmap.Biome _lastBiome = Heightmap.Biome.None;
     private static bool _lastHasPrice;
 
-    // Harmony invokes these postfixes immediately after the original StoreGui implementations finish.
-    // Passing the open window as the first postfix parameter lets Harmony inject the exact instance.
-    /// <summary>
-    /// Applies Dvergr presentation after vanilla has populated StoreGui's offer rows.
-    /// </summary>
-    /// <param name="__instance">The vanilla StoreGui receiving the postfix (Harmony-injected).</param>
-    [HarmonyPatch("FillList")]
-    [HarmonyPostfix]
-    private static void FillListPostfix(StoreGui __instance)
-    {
-        Trader trader = _traderField(__instance);
-        if (!trader || !DvergrTraderManager.IsDvergrTrader(trader))
-        {
-            return;
-        }
-
-        // The panel must exist before its text is set; UpdatePaymentPanel does nothing without
-        // _paymentText.
-        CreatePaymentPanel(__instance);
-        UpdatePaymentPanel(trader);
-        UpdateItemPrices(trader, _itemListField(__instance));
-        UpdateAffordability(trader, _itemListField(__instance));
-    }
-
-    /// <summary>
-    /// Refreshes Dvergr presentation while vanilla still owns StoreGui's open/close lifecycle.
-    /// </summary>
-    /// <param name="__instance">The vanilla StoreGui being updated (Harmony-injected).</param>
-    [HarmonyPatch("Update")]
-    [HarmonyPostfix]
-    private static void UpdatePostfix(StoreGui __instance)
-    {
-        // The postfix runs every frame, so a closed window returns at once.
-        if (!__instance.m_rootPanel.activeSelf)
-        {
-            return;
-        }
-
-        Trader trader = _traderField(__instance);
-        bool isDvergrTrader = trader && DvergrTraderManager.IsDvergrTrader(trader);
-        // One StoreGui serves every trader, so the vanilla coin display is restored whenever a
-        // non-Dvergr trader is open.
-        __instance.m_coinText.transform.parent.gameObject.SetActive(!isDvergrTrader);
-
-        if (_paymentPanel)
-        {
-            // The panel is static and outlives one trader, so it has to be hidden explicitly for
-            // other traders.
-            _paymentPanel.SetActive(isDvergrTrader);
-        }
-
-        if (!isDvergrTrader)
-        {
-            return;
-        }
-
-        if (!_paymentPanel)
-        {
-            // Unity's bool check is false for a destroyed panel too, so it is rebuilt if the UI
-            // was torn down.
-            CreatePaymentPanel(__instance);
-        }
-
-        // The biome is read from the trader's position each frame, but the panel text is only
-        // rewritten when it changes.
-        Heightmap.Biome currentBiome = Heightmap.FindBiome(trader.transform.position);
-        bool changedBiome = currentBiome != _lastBiome;
-        if (changedBiome)
-        {
-            UpdatePaymentPanel(trader);
-        }
-
-        List<GameObject> itemList = _itemListField(__instance);
-
-        // Refresh row prices only when the biome or the price snapshot changed.
-        if (changedBiome
-            || _lastSapCost != DvergrTradeRpcManager.CurrentSapCost
-            || _lastHasPrice != DvergrTradeRpcManager.HasCurrentPrice)
-        {
-            UpdateItemPrices(trader, itemList);
-        }
-
-        // Affordability is rechecked every frame because inventory can change while the window is
-        // open.
-        UpdateAffordability(trader, itemList);
-    }
 
     /// <summary>
     /// Creates the Dvergr currency summary above vanilla's purchase button.

@@ -4,7 +4,7 @@ using HexDvergrAllies.Core.UI;
 namespace HexDvergrAllies.Patches
 {
     [HarmonyPatch]
-    internal static class StoreGuiDvergrDisplayPatch
+    internal static partial class StoreGuiDvergrDisplayPatch
     {
         /// <summary>
         /// Runs after the list is built, so Dvergr entries can be adjusted.

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace HexDvergrAllies.Patches
 {
     [HarmonyPatch(typeof(StoreGui), nameof(StoreGui.Update))]
-    internal static class StoreGuiDvergrTransactionPatch
+    internal static partial class StoreGuiDvergrTransactionPatch
     {
         /// <summary>
         /// While a Dvergr trade is pending, the buy button is disabled every frame. As a postfix,

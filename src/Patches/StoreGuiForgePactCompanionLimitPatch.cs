@@ -9,7 +9,7 @@ namespace HexDvergrAllies.Patches
     [HarmonyPatch(
         typeof(StoreGui),
         nameof(StoreGui.UpdateBuyButton))]
-    internal static class
+    internal static partial class
         StoreGuiForgePactBuyButtonPatch
     {
         /// <summary>

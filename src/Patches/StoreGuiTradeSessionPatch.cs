@@ -7,7 +7,7 @@ namespace HexDvergrAllies.Patches
     [HarmonyPatch(
         typeof(StoreGui),
         nameof(StoreGui.Hide))]
-    internal static class
+    internal static partial class
         StoreGuiTradeSessionPatch
     {
         /// <summary>

@@ -25,7 +25,7 @@ internal static class TeleportWorldInteractPatch
             return true;
         }
 
-        if (!PrivateArea.InsideFactionArea(position, Character.Faction.Dvergr))
+        if (!PrivateArea.InsideFactionArea(position, Character.Faction.Dverger))
         {
             return true;
         }

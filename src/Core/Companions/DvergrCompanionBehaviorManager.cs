@@ -10,7 +10,7 @@ namespace HexDvergrAllies.Core.Companions
     /// companions. Every change starts from values captured before any change, and it is undone
     /// once the companion is no longer hired.
     /// </summary>
-    internal static class DvergrCompanionBehaviorManager
+    internal static partial class DvergrCompanionBehaviorManager
     {
         /// <summary>
         /// Holds per-companion values captured once. The Applied*Multiplier fields start at 1

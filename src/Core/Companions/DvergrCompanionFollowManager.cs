@@ -7,7 +7,7 @@ namespace HexDvergrAllies.Core.Companions;
 /// Keeps hired companions following their owner by player id. Missing-owner timers and log
 /// throttles are keyed by companion ZDO id.
 /// </summary>
-internal static class DvergrCompanionFollowManager
+internal static partial class DvergrCompanionFollowManager
 {
     internal static int FollowLogCount => _lastFollowLogTimes.Count;
     internal static int MissingOwnerCount => _followOwnerMissingSince.Count;
@@ -57,7 +57,7 @@ internal static class DvergrCompanionFollowManager
         // The mode teleport places the companion 2 m to the owner's right. The flag stays set
         // while the owner is absent, so it retries on later ticks.
         if (DvergrCompanionModeManager.GetMode(character)
-            == DvergrCompanionMode.Follow
+            == DvergrCompanionMode.Companion
             && characterZDO.GetBool(
                 "HexDvergr_PendingModeTeleport",
                 false))

@@ -3,7 +3,6 @@ using HarmonyLib;
 using HexDvergrAllies.Assets;
 using HexDvergrAllies.Core.Networking;
 using UnityEngine;
-using HexDvergrAllies.Core.Runtime;
 using HexDvergrAllies.Core.Monoscripts;
 using System;
 
@@ -13,13 +12,8 @@ namespace HexDvergrAllies.Core.Companions
     /// Tracks one hired companion per owner player ID for this session. Entries come from hired
     /// dvergr as they initialize and are checked against the ZDO on lookup.
     /// </summary>
-    internal static class DvergrCompanionManager
+    internal static partial class DvergrCompanionManager
     {
-        /// <summary>
-        /// Bound once through reflection and reused for every routed RPC sent to the server.
-        /// </summary>
-        internal static readonly Func<ZRoutedRpc, long> GetServerPeerID =
-            AccessTools.MethodDelegate<Func<ZRoutedRpc, long>>(AccessTools.Method(typeof(ZRoutedRpc), nameof(ZRoutedRpc.GetServerPeerID)));
         /// <summary>
         /// The key is the owner's player ID, not the player's ZDOID. The value is the companion's
         /// ZDOID.

@@ -1,6 +1,6 @@
 namespace HexDvergrAllies.Core.Companions;
 
-internal static class DvergrCompanionNameManager
+internal static partial class DvergrCompanionNameManager
 {
     /// <summary>
     /// Every rename path trims first, then rejects empty names, names over 24 characters and any

@@ -5,7 +5,7 @@ namespace HexDvergrAllies.Core.Companions
     /// <summary>
     /// Text input target for renaming. Initialize must run before the dialog uses it.
     /// </summary>
-    internal class DvergrCompanionNameReceiver : MonoBehaviour, TextReceiver
+    internal partial class DvergrCompanionNameReceiver : MonoBehaviour, TextReceiver
     {
         private Character _character;
 

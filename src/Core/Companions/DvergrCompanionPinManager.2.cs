@@ -9,7 +9,7 @@ namespace HexDvergrAllies.Core.Companions
     /// Keeps a single minimap pin on the local player's hired companion, refreshed every 0.25
     /// seconds.
     /// </summary>
-    internal sealed class DvergrCompanionPinManager : MonoBehaviour
+    internal sealed partial class DvergrCompanionPinManager : MonoBehaviour
     {
         /// <summary>
         /// Private Minimap field. It is set after each pin change below so the minimap updates its

@@ -8,7 +8,7 @@ namespace HexDvergrAllies.Core.Companions
     /// <summary>
     /// Relocates hired companions instantly when the player teleports. Walking is not affected.
     /// </summary>
-    internal static class DvergrCompanionPortalRelocationManager
+    internal static partial class DvergrCompanionPortalRelocationManager
     {
         private const string RelocateRpc = "HexDvergrRelocate";
         private const string ApplyRpc = "HexDvergrPortalArrival";

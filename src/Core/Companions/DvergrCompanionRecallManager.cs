@@ -1,4 +1,3 @@
-using HexDvergrAllies.Core.Debug;
 using HexDvergrAllies.Core.Monoscripts;
 using System.Collections.Generic;
 using UnityEngine;
@@ -69,7 +68,7 @@ namespace HexDvergrAllies.Core.Companions
             // recalled.
             bool wasSentry = DvergrCompanionState.GetMode(zdo) == DvergrCompanionMode.Sentry;
             DvergrCompanionPortalRelocationManager.Relocate(zdo, ownerPlayerId, destination);
-            HexLog.LogInfo($"[Dvergr Recall] Accepted: Character={ownerPlayerId}, Companion={companionId}, Destination={destination}, PreviousMode={(wasSentry ? DvergrCompanionMode.Sentry : DvergrCompanionMode.Normal)}");
+            HexLog.LogInfo($"[Dvergr Recall] Accepted: Character={ownerPlayerId}, Companion={companionId}, Destination={destination}, PreviousMode={(wasSentry ? DvergrCompanionMode.Sentry : DvergrCompanionMode.Companion)}");
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, "HexDvergrRecallAccepted", playerId, wasSentry);
         }
 

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace HexDvergrAllies.Core.Companions
 {
-    internal static class DvergrCompanionSentryMode
+    internal static partial class DvergrCompanionSentryMode
     {
         internal const string SentryPositionKey = "HexDvergr_SentryPosition";
         /// <summary>

@@ -9,7 +9,7 @@ namespace HexDvergrAllies.Core.Companions;
 /// Keeps owned Dvergr companions attached to the ship that the local player is standing
 /// on.
 /// </summary>
-internal static class DvergrCompanionShipManager
+internal static partial class DvergrCompanionShipManager
 {
     /// <summary>
     /// Must match DvergrCompanionState.HiredKey and OwnerKey, or IsOwnedCompanion will never

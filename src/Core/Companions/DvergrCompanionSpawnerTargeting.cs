@@ -8,7 +8,7 @@ namespace HexDvergrAllies.Core.Companions;
 /// <summary>
 /// Applies nearby charred spawner targeting to hired Ashlands Dvergr.
 /// </summary>
-internal static class DvergrCompanionSpawnerTargeting
+internal static partial class DvergrCompanionSpawnerTargeting
 {
     private const float DetectionRadius = 20.0f;
     private const float ScanInterval = 1.0f;

@@ -6,7 +6,7 @@ namespace HexDvergrAllies.Core.Companions;
 /// <summary>
 /// Keys and readers for companion data stored on the ZDO. Callers pass a non-null ZDO.
 /// </summary>
-internal static class DvergrCompanionState
+internal static partial class DvergrCompanionState
 {
     internal const string HiredKey = "HexDvergr_IsHired";
     internal const string OwnerKey = "HexDvergr_HiredBy";

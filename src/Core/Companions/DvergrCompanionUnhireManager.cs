@@ -1,4 +1,3 @@
-using HexDvergrAllies.Core.Debug;
 using HexDvergrAllies.Core.Monoscripts;
 using UnityEngine;
 
@@ -9,7 +8,7 @@ namespace HexDvergrAllies.Core.Companions
     /// server-routed remote unhire that copes with the companion being loaded on its owner, loaded
     /// on the server, or not loaded at all.
     /// </summary>
-    internal static class DvergrCompanionUnhireManager
+    internal static partial class DvergrCompanionUnhireManager
     {
         internal static void RequestRemoteUnhire(Player player)
         {
@@ -242,7 +241,7 @@ namespace HexDvergrAllies.Core.Companions
             {
                 return;
             }
-            zdo.Set("HexDvergr_Mode", (int)DvergrCompanionMode.Normal);
+            zdo.Set("HexDvergr_Mode", (int)DvergrCompanionMode.Companion);
             zdo.Set("HexDvergr_IsHired", false);
             zdo.Set("HexDvergr_HiredBy", 0L);
             zdo.Set("HexDvergr_PendingModeTeleport", false);
@@ -278,7 +277,7 @@ namespace HexDvergrAllies.Core.Companions
             ai.SetFollowTarget(null);
             ai.ResetPatrolPoint();
             DvergrCompanionBehaviorManager.ResetBehavior(character, ai);
-            zdo.Set("HexDvergr_Mode", (int)DvergrCompanionMode.Normal);
+            zdo.Set("HexDvergr_Mode", (int)DvergrCompanionMode.Companion);
             zdo.Set("HexDvergr_PendingModeTeleport", false);
             zdo.Set("HexDvergr_IsHired", false);
             zdo.Set("HexDvergr_HiredBy", 0L);
@@ -306,7 +305,7 @@ namespace HexDvergrAllies.Core.Companions
                 return;
             }
             Vector3 home = zdo.GetVec3("HexDvergr_HomePosition", zdo.GetPosition());
-            zdo.Set("HexDvergr_Mode", (int)DvergrCompanionMode.Normal);
+            zdo.Set("HexDvergr_Mode", (int)DvergrCompanionMode.Companion);
             zdo.Set("HexDvergr_IsHired", false);
             zdo.Set("HexDvergr_HiredBy", 0L);
             zdo.Set("HexDvergr_PendingModeTeleport", false);

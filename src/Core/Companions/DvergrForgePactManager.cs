@@ -1,4 +1,3 @@
-using HexDvergrAllies.Core.Debug;
 using HexDvergrAllies.Core.Features.Progression;
 using HexDvergrAllies.Core.HexLocalization;
 using HexDvergrAllies.Core.Monoscripts;
@@ -13,7 +12,7 @@ namespace HexDvergrAllies.Core.Companions
     /// Client side of hiring. It takes payment up front, asks the authority, then confirms or
     /// refunds when the matching reply arrives. Only one request is in flight per client at a time.
     /// </summary>
-    internal static class DvergrForgePactManager
+    internal static partial class DvergrForgePactManager
     {
         /// <summary>
         /// Pending fields are kept so the server's reply can be matched and a rejected hire
@@ -186,7 +185,7 @@ namespace HexDvergrAllies.Core.Companions
             }
             // Captured before any hire state is written.
             DvergrCompanionBehaviorManager.CaptureState(character, ai);
-            zdo.Set("HexDvergr_Mode", (int)DvergrCompanionMode.Normal);
+            zdo.Set("HexDvergr_Mode", (int)DvergrCompanionMode.Companion);
             // The home is saved only once, so rehiring keeps the first saved home and a later
             // unhire returns there.
             if (!DvergrCompanionState.HasHome(zdo))

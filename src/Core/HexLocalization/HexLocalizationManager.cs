@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace HexDvergrAllies.Core.HexLocalization
 {
-    internal static class HexLocalizationManager
+    internal static partial class HexLocalizationManager
     {
         private const string EnglishResourceName =
             "HexDvergrAllies.Core.HexLocalization.English.csv";

@@ -1,4 +1,3 @@
-using HexDvergrAllies.Core.Features.Signature;
 using UnityEngine;
 
 namespace HexDvergrAllies.Core.Monoscripts
@@ -7,7 +6,7 @@ namespace HexDvergrAllies.Core.Monoscripts
     /// Immunities come from the prefab name. Ashlands dvergr get fire and lava immunity, others
     /// none.
     /// </summary>
-    internal sealed class DvergrCompanionComponent : MonoBehaviour
+    internal sealed partial class DvergrCompanionComponent : MonoBehaviour
     {
         internal bool FireImmune { get; set; }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace HexDvergrAllies.Core.Networking
 {
     // Central registry for all Dvergr ZRPC handlers.
-    internal static class DvergrRpcManager
+    internal static partial class DvergrRpcManager
     {
         // Companion management
         internal const string HireRpc = "HexDvergrHire";

@@ -63,8 +63,8 @@ internal static class DvergrTradePurchaseController
         // Anything that is neither the trophy nor flametal is sent as an Extractor purchase, keyed
         // by the vendor's ZDO id.
         DvergrPurchaseType purchaseType = DvergrMistlandsStoreManager.IsFallenBrother(selectedItem)
-            ? DvergrPurchaseType.MistFallenBrother
-            : DvergrTraderManager.IsAshlandsFlametal(selectedItem) ? DvergrPurchaseType.AshlandsFlametal : DvergrPurchaseType.Extractor;
+            ? DvergrPurchaseType.FallenBrother
+            : DvergrTraderManager.IsAshlandsFlametal(selectedItem) ? DvergrPurchaseType.Flametal : DvergrPurchaseType.Extractor;
         DvergrTradeRpcManager.RequestPurchase(view.GetZDO().m_uid, purchaseType);
         return false;
     }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace HexDvergrAllies.Core.Trading
 {
-    internal static class DvergrTradeSessionManager
+    internal static partial class DvergrTradeSessionManager
     {
         /// <summary>
         /// Reused each frame to collect expired keys, because the dictionary cannot be changed

@@ -9,7 +9,7 @@ namespace HexDvergrAllies.Core.Trading;
 /// Builds the vanilla Trader component and its stock for dvergr characters, and decides what each
 /// special item costs.
 /// </summary>
-internal static class DvergrTraderManager
+internal static partial class DvergrTraderManager
 {
     internal const float InteractionDistance = 2f;
 

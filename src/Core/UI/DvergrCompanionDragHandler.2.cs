@@ -7,7 +7,7 @@ namespace HexDvergrAllies.Core.UI
     /// Moves the target rect so the point grabbed stays under the pointer. Initialize must run
     /// before any drag event.
     /// </summary>
-    internal sealed class DvergrCompanionDragHandler : MonoBehaviour, IBeginDragHandler, IDragHandler
+    internal sealed partial class DvergrCompanionDragHandler : MonoBehaviour, IBeginDragHandler, IDragHandler
     {
         private RectTransform _target;
         private Vector2 _pointerOffset;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace HexDvergrAllies.Core.UI
 {
-    internal static class DvergrCompanionShortcutManager
+    internal static partial class DvergrCompanionShortcutManager
     {
         private static ZDOID _pendingModeCompanion;
         private static DvergrCompanionMode? _pendingMode;

@@ -12,7 +12,7 @@ namespace HexDvergrAllies.Core.UI
     /// background, title and button sprite. While visible it is refreshed from the hired
     /// companion's ZDO.
     /// </summary>
-    internal static class DvergrCompanionUIController
+    internal static partial class DvergrCompanionUIController
     {
         /// <summary>
         /// These keys are read straight from the companion ZDO. If they differ from the keys it is

@@ -3,7 +3,7 @@ using HexDvergrAllies.Core.Trading;
 
 namespace HexDvergrAllies.Core.UI
 {
-    internal static class DvergrHoverTextManager
+    internal static partial class DvergrHoverTextManager
     {
         /// <summary>
         /// Returning false means hoverText is final. Returning true with null text leaves the

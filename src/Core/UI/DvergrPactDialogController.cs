@@ -6,7 +6,7 @@ using UnityEngine.UI;
 
 namespace HexDvergrAllies.Core.UI
 {
-    internal static class DvergrPactDialogController
+    internal static partial class DvergrPactDialogController
     {
         /// <summary>
         /// Guards against stacking a second confirmation. Only the yes and no callbacks below reset

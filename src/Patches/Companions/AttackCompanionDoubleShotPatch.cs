@@ -5,7 +5,7 @@ using UnityEngine;
 namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch(typeof(Attack), nameof(Attack.FireProjectileBurst))]
-    internal static class AttackCompanionDoubleShotPatch
+    internal static partial class AttackCompanionDoubleShotPatch
     {
         private static readonly AccessTools.FieldRef<Attack, Humanoid> CharacterField = AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
         private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> WeaponField = AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.Flee))]
-    internal static class BaseAICompanionFleePatch
+    internal static partial class BaseAICompanionFleePatch
     {
         /// <summary>
         /// Hired companions never flee on the client that owns them. Non-MonsterAI and non-owners

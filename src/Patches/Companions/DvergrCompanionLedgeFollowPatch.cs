@@ -8,7 +8,7 @@ namespace HexDvergrAllies.Patches.Companions
     [HarmonyPatch(
         typeof(MonsterAI),
         nameof(MonsterAI.UpdateAI))]
-    internal static class
+    internal static partial class
         DvergrCompanionLedgeFollowPatch
     {
         /// <summary>

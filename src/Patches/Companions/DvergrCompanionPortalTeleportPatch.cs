@@ -4,7 +4,7 @@ using HexDvergrAllies.Core.Companions;
 namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch]
-    internal static class DvergrCompanionPortalTeleportPatch
+    internal static partial class DvergrCompanionPortalTeleportPatch
     {
         [HarmonyPatch(
             typeof(Player),

@@ -8,7 +8,7 @@ namespace HexDvergrAllies.Patches.Companions
     /// </summary>
     [HarmonyPatch(typeof(Humanoid), nameof(Humanoid.CustomFixedUpdate))]
 
-    internal static class HumanoidCompanionAttackAnimationPatch
+    internal static partial class HumanoidCompanionAttackAnimationPatch
     {
         [HarmonyPostfix]
 

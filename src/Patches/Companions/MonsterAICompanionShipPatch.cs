@@ -5,7 +5,7 @@ namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI))]
 
-    internal static class MonsterAICompanionShipPatch
+    internal static partial class MonsterAICompanionShipPatch
     {
         /// <summary>
         /// As a postfix, StopMoving overrides any movement UpdateAI chose this tick, which keeps

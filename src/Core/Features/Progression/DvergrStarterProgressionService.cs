@@ -121,7 +121,7 @@ internal static class DvergrStarterProgressionService
         ZNetView view = character.GetComponent<ZNetView>(); ZDO z = view.GetZDO();
         int old = z.GetInt(DvergrStarterBalanceService.TierKey); bool starter = DvergrStarterCharacterState.IsStarter(character);
         if (!view.IsOwner() || character.IsDead() || !DvergrCompanionState.IsHired(z) || DvergrCompanionState.GetOwnerPlayerId(z) != characterId
-            || (starter && (z.GetLong(DvergrStarterCharacterState.StarterCharacterKey) != characterId || tier <= old))) return;
+            || (starter && (z.GetLong(DvergrStarterCharacterState.CharacterKey) != characterId || tier <= old))) return;
         if (!starter)
         {
             // Non-starters gain no tier. They only record the character, which switches on

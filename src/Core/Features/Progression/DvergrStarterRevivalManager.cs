@@ -48,7 +48,7 @@ internal static class DvergrStarterRevivalManager
         // Persistent keeps the grave in the saved world. Tier, owner and name are copied so that
         // revival can restore them.
         grave_zdo.Persistent = true; grave_zdo.Set(TombstoneKey, true); grave_zdo.Set(IdentityKey, identity);
-        grave_zdo.Set(DvergrStarterCharacterState.StarterCharacterKey, player); grave_zdo.Set(DvergrStarterNameManager.NameKey, dvergrName);
+        grave_zdo.Set(DvergrStarterCharacterState.CharacterKey, player); grave_zdo.Set(DvergrCompanionState.NameKey, dvergrName);
         grave_zdo.Set(DvergrStarterBalanceService.TierKey, zdo.GetInt(DvergrStarterBalanceService.TierKey));
         grave.GetComponent<TombStone>().Setup(dvergrName, player);
         // This is set only after the grave exists. A missing prefab therefore leaves the flag
@@ -83,8 +83,8 @@ internal static class DvergrStarterRevivalManager
     internal static string HoverText(TombStone tombstone)
     {
         ZDO zdo = tombstone.GetComponent<ZNetView>().GetZDO();
-        string name = zdo.GetString(DvergrStarterNameManager.NameKey);
-        bool owner = Player.m_localPlayer && Player.m_localPlayer.GetPlayerID() == zdo.GetLong(DvergrStarterCharacterState.StarterCharacterKey);
+        string name = zdo.GetString(DvergrCompanionState.NameKey);
+        bool owner = Player.m_localPlayer && Player.m_localPlayer.GetPlayerID() == zdo.GetLong(DvergrStarterCharacterState.CharacterKey);
         // The prompt only reflects ownership. The server repeats the check in OnRequest.
         return name + "\n" + Localization.instance.Localize(HexLocalizationManager.Localize(owner ? "$hex_dvergr_revive_prompt" : "$hex_dvergr_revive_owner_only"));
     }
@@ -114,7 +114,7 @@ internal static class DvergrStarterRevivalManager
 
         long character = player.GetLong(ZDOVars.s_playerID);
         // Only the character the starter belonged to may revive it.
-        if (character == 0 || grave.GetLong(DvergrStarterCharacterState.StarterCharacterKey) != character)
+        if (character == 0 || grave.GetLong(DvergrStarterCharacterState.CharacterKey) != character)
         { Reply(sender, 0); return; }
         // Reply 2 means a companion, a pending pact or a living starter already exists.
         if (DvergrPactAuthority.HasCompanionOrPendingPact(character) || DvergrPersistentOwnership.HasLivingStarter(character))
@@ -132,11 +132,11 @@ internal static class DvergrStarterRevivalManager
             revived = UnityEngine.Object.Instantiate(prefab, home, UnityEngine.Quaternion.identity);
             if (!revived.TryGetComponent(out Character characterComponent) || !revived.TryGetComponent(out ZNetView view) || !view.IsValid()) throw new InvalidOperationException("Invalid revived Dvergr network instance.");
             ZDO z = view.GetZDO(); z.Persistent = true;
-            z.Set(DvergrStarterCharacterState.StarterKey, true); z.Set(DvergrStarterCharacterState.StarterCharacterKey, character); z.Set(ConsumedKey, true);
+            z.Set(DvergrStarterCharacterState.StarterKey, true); z.Set(DvergrStarterCharacterState.CharacterKey, character); z.Set(ConsumedKey, true);
             z.Set(IdentityKey, grave.GetString(IdentityKey)); z.Set(DvergrStarterBalanceService.TierKey, grave.GetInt(DvergrStarterBalanceService.TierKey));
-            z.Set(DvergrStarterNameManager.NameKey, grave.GetString(DvergrStarterNameManager.NameKey)); z.Set(DvergrCompanionState.OwnerKey, character);
-            z.Set(DvergrCompanionState.HiredKey, true); z.Set(DvergrCompanionState.HomePositionKey, home);
-            z.Set(DvergrCompanionState.HomeSavedKey, true); z.Set(DvergrCompanionState.ModeKey, (int)CompanionMode.Follow);
+            z.Set(DvergrCompanionState.NameKey, grave.GetString(DvergrCompanionState.NameKey)); z.Set(DvergrCompanionState.OwnerKey, character);
+            z.Set(DvergrCompanionState.HiredKey, true); z.Set(DvergrCompanionState.HomeKey, home);
+            z.Set(DvergrCompanionState.HasHomeKeyBeenSaved, true); z.Set(DvergrCompanionState.ModeKey, (int)DvergrCompanionMode.Companion);
             revived.GetComponent<MonsterAI>().ResetPatrolPoint(); DvergrCompanionManager.InitializeCompanion(characterComponent);
             // Update runs before SetHealth so that "full" means the restored tier's max health.
             DvergrStarterBalanceService.Update(characterComponent); characterComponent.SetHealth(characterComponent.GetMaxHealth());

@@ -6,7 +6,7 @@ namespace HexDvergrAllies
     /// Fixed prices and quantities for pacts and trades. The display properties localize a key with
     /// one of these numbers filled in.
     /// </summary>
-    internal static partial class DvergrPricingConfig
+    internal static class DvergrPricingConfig
     {
         internal const int FreeExtractorPurchases = 2;
         

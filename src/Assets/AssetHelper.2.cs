@@ -11,5 +11,19 @@ namespace HexDvergrAllies.Assets
     /// </summary>
     internal static partial class AssetHelper
     {
+        /// <summary>
+        /// Custom Dvergr portrait sprite.
+        /// </summary>
+        internal static Sprite DvergrPortrait { get; private set; }
+
+        /// <summary>
+        /// Loads all bundled sprite assets.
+        /// </summary>
+        internal static void Initialize()
+        {
+            // The name is default namespace, folder and file name, and must match the embedded
+            // resource exactly.
+            DvergrPortrait = LoadSprite("HexDvergrAllies.Assets.DvergrPortrait.png");
+        }
     }
 }

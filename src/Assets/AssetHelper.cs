@@ -10,17 +10,6 @@ namespace HexDvergrAllies.Assets;
 
 internal static partial class AssetHelper
 {
-    internal static Sprite DvergrPortrait { get; private set; }
-
-    /// <summary>
-    /// DvergrPortrait stays null if loading fails, so callers must handle that.
-    /// </summary>
-    internal static void Initialize()
-    {
-        DvergrPortrait = LoadSprite(
-            "HexDvergrAllies.Assets.DvergrPortrait.png");
-    }
-
     /// <summary>
     /// The name is the assembly's default namespace plus the folder path, and it must match the
     /// embedded resource exactly.

@@ -9,4 +9,16 @@ namespace HexDvergrAllies.Core;
 /// </summary>
 internal static partial class PrefabHelper
 {
+    internal const string CharredStoneSpawner =
+        "Spawner_CharredStone";
+
+    /// <summary>
+    /// Order matters. GetPaymentTrophy returns the first of these found in the inventory.
+    /// </summary>
+    internal static readonly string[] MistlandsTrophyPrefabs =
+    {
+        "TrophySeeker",
+        "TrophyGjall",
+        "TrophySeekerBrute"
+    };
 }

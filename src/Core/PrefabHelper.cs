@@ -41,15 +41,6 @@ namespace HexDvergrAllies.Core
         /// </summary>
         internal const string AshlandsDvergrPrefix = "DvergerAshlands";
 
-        internal const string CharredStoneSpawner = "Spawner_CharredStone";
-
-        internal static readonly string[] MistlandsTrophyPrefabs = new string[]
-        {
-            "TrophySeeker",
-            "TrophyGjall",
-            "TrophySeekerBrute"
-        };
-
         internal const string CrossbowArbalest = "CrossbowArbalest";
     }
 }

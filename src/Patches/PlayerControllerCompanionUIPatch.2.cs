@@ -7,7 +7,7 @@ namespace HexDvergrAllies.Patches;
 /// Blocks player input while the Dvergr companion window is open and updates that window instead.
 /// </summary>
 [HarmonyPatch(typeof(PlayerController), "TakeInput")]
-internal static partial class PlayerControllerCompanionUIPatch
+internal static class PlayerControllerCompanionUIPatch
 {
     [HarmonyPostfix]
     private static void Postfix(ref bool __result)

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace HexDvergrAllies.Patches
 {
     [HarmonyPatch(typeof(StoreGui), nameof(StoreGui.BuySelectedItem))]
-    internal static partial class StoreGuiBuySelectedItemPatch
+    internal static class StoreGuiBuySelectedItemPatch
     {
         /// <summary>
         /// The controller's return value decides whether the vanilla purchase still runs.

@@ -10,7 +10,7 @@ namespace HexDvergrAllies.Patches;
 /// for unrelated buildables and non-player damage.
 /// </summary>
 [HarmonyPatch(typeof(WearNTear), "RPC_Damage")]
-internal static partial class WearNTearRPCDamagePatch
+internal static class WearNTearRPCDamagePatch
 {
     /// <summary>
     /// Decides whether a RPC damage request may continue.

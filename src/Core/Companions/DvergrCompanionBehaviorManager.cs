@@ -70,9 +70,6 @@ namespace HexDvergrAllies.Core.Companions
         private const HitData.HitType AshlandsOceanHitType =
             (HitData.HitType)22;
 
-        private static readonly System.Action<BaseAI, bool>
-            SetAlertedMethod = AccessTools.MethodDelegate<System.Action<BaseAI, bool>>(AccessTools.Method(typeof(BaseAI), "SetAlerted", new System.Type[] { typeof(bool) }));
-
         internal static float GetTargetScanInterval(
             float vanillaInterval,
             MonsterAI monsterAI)
@@ -202,8 +199,6 @@ namespace HexDvergrAllies.Core.Companions
                     $"LeashDistance={CompanionCombatLeashDistance:F1}");
             }
         }
-
-        private const float CompanionCombatLeashDistance = 15f;
 
         internal static void UpdateBehavior(MonsterAI monsterAI)
         {
@@ -449,11 +444,6 @@ namespace HexDvergrAllies.Core.Companions
                 $"MaxHealth={originalMaxHealth}");
         }
 
-        internal static void RemoveCharacter(Character character)
-        {
-            CompanionStates.Remove(character);
-        }
-
         internal static bool IsImmuneToDamage(
             Character character,
             HitData hit)
@@ -475,43 +465,6 @@ namespace HexDvergrAllies.Core.Companions
                    AshlandsFireHitType ||
                    hit.m_hitType ==
                    AshlandsOceanHitType;
-        }
-
-        private static void RestoreAttackAnimation(
-            Character character,
-            CompanionBehaviorState state)
-        {
-            // There is nothing to undo if the speed was never captured or is already back to 1.
-            if (!state.AnimationSpeedCaptured ||
-                Mathf.Approximately(
-                    state.AppliedAnimationMultiplier,
-                    1f))
-            {
-                return;
-            }
-
-            ZNetView nview = character
-                .GetComponent<ZNetView>();
-
-            if (nview == null ||
-                !nview.IsValid() ||
-                !nview.IsOwner())
-            {
-                return;
-            }
-
-            var syncAnimation = character
-                .GetComponent<ZSyncAnimation>();
-
-            if (syncAnimation == null)
-            {
-                return;
-            }
-
-            syncAnimation.SetSpeed(
-                state.OriginalAnimationSpeed);
-
-            state.AppliedAnimationMultiplier = 1f;
         }
 
         private static void ApplyMovementSpeed(
@@ -555,45 +508,6 @@ namespace HexDvergrAllies.Core.Companions
                     $"AppliedWalkSpeed={character.m_walkSpeed:F2}, " +
                     $"OriginalRunSpeed={state.OriginalRunSpeed:F2}, " +
                     $"AppliedRunSpeed={character.m_runSpeed:F2}");
-            }
-        }
-
-        private static void ApplyAttackSpeed(
-            MonsterAI monsterAI,
-            CompanionBehaviorState state)
-        {
-            float multiplier =
-                HexDvergrAlliesConfiguration
-                    .CompanionAttackSpeedMultiplier
-                    .Value;
-
-            // A non-positive multiplier leaves the current interval, avoiding a division by zero
-            // or a negative interval.
-            if (multiplier <= 0f)
-            {
-                return;
-            }
-
-            if (state.AppliedAttackSpeedMultiplier == multiplier)
-            {
-                return;
-            }
-
-            // A larger multiplier shortens the interval: 2 s with 1.5 gives about 1.33 s.
-            monsterAI.m_minAttackInterval =
-                state.OriginalMinAttackInterval / multiplier;
-
-            state.AppliedAttackSpeedMultiplier = multiplier;
-
-            if (HexDvergrAlliesConfiguration.EnableDebugLogs.Value)
-            {
-                HexLog.LogInfo(
-                    "[Dvergr Companion] " +
-                    "Attack interval applied: " +
-                    $"Dvergr={monsterAI.name}, " +
-                    $"OriginalInterval={state.OriginalMinAttackInterval:F2}, " +
-                    $"Multiplier={multiplier:F2}, " +
-                    $"AppliedInterval={monsterAI.m_minAttackInterval:F2}");
             }
         }
 

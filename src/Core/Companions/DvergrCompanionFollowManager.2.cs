@@ -10,5 +10,13 @@ namespace HexDvergrAllies.Core.Companions
     /// </summary>
     internal static partial class DvergrCompanionFollowManager
     {
+        /// <summary>
+        /// Both tables are keyed by companion ZDOID and hold per-session data. ResetSessionState
+        /// empties them; RemoveFollowState drops one companion.
+        /// </summary>
+        private static readonly Dictionary<ZDOID, float> _lastFollowLogTimes =
+            new Dictionary<ZDOID, float>();
+        private static readonly Dictionary<ZDOID, float> _followOwnerMissingSince =
+            new Dictionary<ZDOID, float>();
     }
 }

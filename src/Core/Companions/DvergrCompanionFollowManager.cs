@@ -17,8 +17,6 @@ internal static partial class DvergrCompanionFollowManager
     /// </summary>
     private static readonly Dictionary<Character, ZDOID> CharacterIds = new();
 
-    private static readonly Dictionary<ZDOID, float> _lastFollowLogTimes = new();
-    private static readonly Dictionary<ZDOID, float> _followOwnerMissingSince = new();
     private const float FollowLogInterval = 5f;
     private const float FollowOwnerGracePeriod = 10f;
     internal static void UpdateFollow(MonsterAI monsterAI)

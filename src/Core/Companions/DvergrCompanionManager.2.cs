@@ -180,15 +180,6 @@ namespace HexDvergrAllies.Core.Companions
                     $"[Dvergr Companion] Companion died: PlayerID={ownerPlayerId}, DvergrZDO={zdo.m_uid}, Hire released");
             }
         }
-        internal static bool TryGetHiredCompanionZDO(Player player, out ZDO companionZdo)
-        {
-            companionZdo = null;
-
-            if (!TryGetHiredCompanionId(player, out ZDOID companionId)) { return false; }
-
-            companionZdo = ZDOMan.instance.GetZDO(companionId);
-            return companionZdo != null;
-        }
 
         /// <summary>
         /// Returns null when the scene is gone or the player object is not loaded on this peer.
@@ -234,17 +225,6 @@ namespace HexDvergrAllies.Core.Companions
                 $"[Dvergr Companion] Stale hire cache removed: PlayerID={playerId}, DvergrZDO={companionId}");
 
             return false;
-        }
-        /// <summary>
-        /// Adds the component only once, but runs its Initialize on every call.
-        /// </summary>
-        internal static void InitializeCompanion(Character character)
-        {
-            DvergrCompanionComponent companionComponent = character.GetComponent<DvergrCompanionComponent>();
-
-            if (!companionComponent) { companionComponent = character.gameObject.AddComponent<DvergrCompanionComponent>(); }
-
-            companionComponent.Initialize(character);
         }
         internal static void CacheHiredCompanion(
                 long ownerPlayerId,

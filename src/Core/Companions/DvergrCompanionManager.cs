@@ -23,5 +23,34 @@ namespace HexDvergrAllies.Core.Companions
                 typeof(Func<ZRoutedRpc, long>),
                 AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID"));
 
+        internal static bool TryGetHiredCompanionZDO(Player player, out ZDO companionZdo)
+        {
+            companionZdo = null;
+
+            if (!TryGetHiredCompanionId(player, out ZDOID companionId))
+            {
+                return false;
+            }
+
+            // Null when the companion record is not loaded on this instance, even though the cache
+            // still holds its id.
+            companionZdo = ZDOMan.instance.GetZDO(companionId);
+
+            return companionZdo != null;
+        }
+
+        internal static void InitializeCompanion(Character character)
+        {
+            DvergrCompanionComponent component = character.GetComponent<DvergrCompanionComponent>();
+
+            // The component is added at most once. Initialize runs on every call.
+            if (!component)
+            {
+                component = character.gameObject.AddComponent<DvergrCompanionComponent>();
+            }
+
+            component.Initialize(character);
+        }
+
     }
 }

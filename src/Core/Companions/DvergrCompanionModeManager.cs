@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace HexDvergrAllies.Core.Companions
 {
-    internal static class DvergrCompanionModeManager
+    internal static partial class DvergrCompanionModeManager
     {
         internal static DvergrCompanionMode GetMode(Character character)
         {
@@ -16,49 +16,6 @@ namespace HexDvergrAllies.Core.Companions
             }
 
             return DvergrCompanionState.GetMode(view.GetZDO());
-        }
-
-        /// <summary>
-        /// Automatic targeting is suppressed only for a hired companion that is not in Sentry mode,
-        /// and only on the instance that owns it. A sentry keeps choosing its own targets.
-        /// </summary>
-        internal static bool ShouldSuppressAutomaticTargeting(BaseAI baseAI)
-        {
-            if (!(baseAI is MonsterAI monsterAi))
-            {
-                return false;
-            }
-
-            Character character = monsterAi.GetComponent<Character>();
-            if (!character || !DvergrCompanionState.IsHired(character))
-            {
-                return false;
-            }
-
-            if (GetMode(character) == DvergrCompanionMode.Sentry)
-            {
-                return false;
-            }
-
-            var view = character.GetComponent<ZNetView>();
-            return view && view.IsValid() && view.IsOwner();
-        }
-
-        internal static void RequestToggleMode(Player player, Character character)
-        {
-            // This is a client-side pre-check. SetMode repeats it on the owning instance.
-            if (!DvergrCompanionManager.IsHiredByPlayer(character, player))
-            {
-                return;
-            }
-
-            var view = character.GetComponent<ZNetView>();
-            if (!view || !view.IsValid())
-            {
-                return;
-            }
-
-            view.InvokeRPC("HexDvergrSetMode", player.GetZDOID());
         }
 
         internal static void SetMode(Character character, long sender, ZDOID playerId)
@@ -105,63 +62,6 @@ namespace HexDvergrAllies.Core.Companions
             zdo.Set("HexDvergr_Mode", (int)nextMode);
 
             HexLog.LogInfo($"[Dvergr Companion] Mode changed: Dvergr={character.name}, Player={player.GetPlayerName()}, Mode={nextMode}");
-        }
-
-        internal static void RequestRemoteToggleMode(Player player)
-        {
-            if (!player || !DvergrCompanionManager.TryGetHiredCompanionId(player, out ZDOID companionId))
-            {
-                return;
-            }
-
-            ZRoutedRpc.instance.InvokeRoutedRPC(
-                DvergrCompanionManager.GetServerPeerID(ZRoutedRpc.instance),
-                "HexDvergrRemoteSetMode", player.GetZDOID(), companionId);
-        }
-
-        /// <summary>
-        /// Server path for companions that may be far away or unloaded. It works on the records
-        /// directly and applies the same sender and owner checks.
-        /// </summary>
-        internal static void RPC_RemoteSetMode(long sender, ZDOID playerId, ZDOID companionId)
-        {
-            if (!ZNet.instance.IsServer())
-            {
-                return;
-            }
-
-            ZDO playerZdo = ZDOMan.instance.GetZDO(playerId);
-            ZDO companionZdo = ZDOMan.instance.GetZDO(companionId);
-            if (playerZdo == null || companionZdo == null || playerZdo.GetOwner() != sender)
-            {
-                return;
-            }
-
-            long playerCharacter = playerZdo.GetLong(ZDOVars.s_playerID, 0L);
-            if (playerCharacter == 0L ||
-                !companionZdo.GetBool("HexDvergr_IsHired", false) ||
-                companionZdo.GetLong("HexDvergr_HiredBy", 0L) != playerCharacter)
-            {
-                return;
-            }
-
-            var nextMode = companionZdo.GetInt("HexDvergr_Mode", 0) !=
-                           (int)DvergrCompanionMode.Companion
-                ? DvergrCompanionMode.Companion
-                : DvergrCompanionMode.Sentry;
-            if (nextMode == DvergrCompanionMode.Sentry)
-            {
-                companionZdo.Set("HexDvergr_SentryPosition", playerZdo.GetPosition());
-            }
-            else
-            {
-                // No transform is available here, so the offset uses world +X rather than the
-                // player's facing.
-                companionZdo.Set("HexDvergr_RecallPosition",
-                    playerZdo.GetPosition() + Vector3.right * 2f);
-                companionZdo.Set("HexDvergr_PendingModeTeleport", true);
-            }
-            companionZdo.Set("HexDvergr_Mode", (int)nextMode);
         }
     }
 }

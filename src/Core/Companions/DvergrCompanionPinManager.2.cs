@@ -18,8 +18,6 @@ namespace HexDvergrAllies.Core.Companions
         private static readonly FieldInfo PinUpdateRequiredField =
             AccessTools.Field(typeof(Minimap), "m_pinUpdateRequired");
 
-        private const float UpdateInterval = 0.25f;
-
         private Minimap.PinData _pin;
         private Minimap _minimap;
         private ZDOID _companionId = ZDOID.None;

@@ -10,5 +10,10 @@ namespace HexDvergrAllies.Core.Companions
     /// </summary>
     internal sealed partial class DvergrCompanionPinManager : MonoBehaviour
     {
+        /// <summary>
+        /// Pin work runs at most four times per second, since a map marker does not need per-frame
+        /// updates.
+        /// </summary>
+        private const float UpdateInterval = 0.25f;
     }
 }

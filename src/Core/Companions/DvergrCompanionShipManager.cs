@@ -29,12 +29,6 @@ internal static partial class DvergrCompanionShipManager
     private const float DisembarkRaycastHeight = 5.0f;
     private const float DisembarkRaycastDistance = 15.0f;
 
-    private sealed class PassengerState
-    {
-        internal Ship Ship;
-        internal Vector3 LocalPosition;
-    }
-
     /// <summary>
     /// Maps each seated companion to the ship it boarded and its seat in that ship's local space.
     /// Entries leave only through ReleasePassenger or RemoveCharacter.
@@ -274,62 +268,6 @@ internal static partial class DvergrCompanionShipManager
             bow);
     }
 
-    private static void UpdatePassengers(
-        Player player)
-    {
-        _removalBuffer.Clear();
-
-        foreach (KeyValuePair<Character, PassengerState> kvp in _passengers)
-        {
-            Character character = kvp.Key;
-            PassengerState state = kvp.Value;
-
-            // Destroyed companions, passengers of a ship that is gone or no longer current, and
-            // companions no longer owned here are released where they stand, without relocation.
-            if (!character
-                || !state.Ship
-                || state.Ship != _currentShip
-                || !IsOwnedCompanion(character, player))
-            {
-                _removalBuffer.Add(character);
-                continue;
-            }
-
-            Vector3 destination =
-                state.Ship.transform.TransformPoint(
-                    state.LocalPosition);
-
-            float distance =
-                Vector3.Distance(
-                    character.transform.position,
-                    destination);
-
-            // Beyond 0.15 m the companion is snapped back to its seat. Inside that tolerance only
-            // its velocity is cleared, which avoids teleporting it every call.
-            if (distance > PositionCorrectionDistance)
-            {
-                MoveCharacter(character, destination);
-                continue;
-            }
-
-            Rigidbody rigidbody = character.GetComponent<Rigidbody>();
-
-            if (rigidbody)
-            {
-                rigidbody.linearVelocity = Vector3.zero;
-                rigidbody.angularVelocity = Vector3.zero;
-            }
-        }
-
-        foreach (Character character in _removalBuffer)
-        {
-            ReleasePassenger(
-                character,
-                player,
-                false);
-        }
-    }
-
     /// <summary>
     /// When a Rigidbody exists, its position is set instead of the transform so physics does not
     /// fight the move. Velocities are zeroed so the companion does not drift off the deck.
@@ -544,22 +482,5 @@ internal static partial class DvergrCompanionShipManager
         }
 
         return found;
-    }
-
-    /// <summary>
-    /// When this runs, Player.m_localPlayer is null, so ReleasePassenger only drops the entries and
-    /// nobody is moved.
-    /// </summary>
-    private static void ClearPassengers()
-    {
-        DisembarkAll();
-        _currentShip = null;
-        _nextPassengerIndex = 0;
-        _nextBoardingCheckTime = 0.0f;
-        _boardingReadyTime = 0.0f;
-        _boardingPending = false;
-        _boardingOriginLocalPosition = Vector3.zero;
-        _boardingForwardLocalDirection = Vector3.zero;
-        _boardingRightLocalDirection = Vector3.zero;
     }
 }

@@ -18,31 +18,6 @@ internal static partial class DvergrCompanionState
     internal const string PendingUnhireKey = "HexDvergr_PendingUnhire";
     internal const string RecallPositionKey = "HexDvergr_RecallPosition";
 
-    internal static bool IsHired(ZDO zdo)
-    {
-        return zdo.GetBool(HiredKey, false);
-    }
-
-    /// <summary>
-    /// Needs only a valid network view, not ownership, so any peer can read it.
-    /// </summary>
-    internal static bool IsHired(Character character)
-    {
-        if (!character)
-        {
-            return false;
-        }
-
-        ZNetView nview = character.GetComponent<ZNetView>();
-
-        if (!nview || !nview.IsValid())
-        {
-            return false;
-        }
-
-        return IsHired(nview.GetZDO());
-    }
-
     /// <summary>
     /// Returns 0 when no owner has been stored.
     /// </summary>

@@ -10,5 +10,15 @@ namespace HexDvergrAllies.Core.HexLocalization {
     /// language&gt;, and repeats this whenever the game language changes.
     /// </summary>
     internal static partial class HexLocalizationManager {
+        internal static void Initialize() {
+            string baseDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string translationsDir = Path.Combine(baseDir, "Translations");
+            Directory.CreateDirectory(translationsDir);
+
+            // Shutdown removes this handler; without that, the reload would keep running on
+            // language changes after shutdown.
+            Localization.OnLanguageChange += OnLanguageChanged;
+            LoadTranslations();
+        }
     }
 }

@@ -26,18 +26,6 @@ namespace HexDvergrAllies.Core.HexLocalization
                 : template;
         }
 
-        // Prepare localization folders and subscribe to language-change events
-        internal static void Initialize()
-        {
-            // This folder sits next to the plugin assembly and holds one subfolder per language
-            // name. Creating a folder that already exists does nothing.
-            Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Translations"));
-
-            Localization.OnLanguageChange += OnLanguageChanged;
-
-            LoadTranslations();
-        }
-
         // Unsubscribe cleanly when the plugin closes
         internal static void Shutdown()
         {

@@ -8,5 +8,14 @@ namespace HexDvergrAllies.Core.Monoscripts
     /// </summary>
     internal sealed partial class DvergrCompanionComponent : MonoBehaviour
     {
+        internal void ApplyDamageModifiers(ref HitData.DamageModifiers modifiers)
+        {
+            if (FireImmune)
+            {
+                // Only fire is changed. Other modifiers, and fire for non-immune characters, pass
+                // through untouched.
+                modifiers.m_fire = HitData.DamageModifier.Immune;
+            }
+        }
     }
 }

@@ -22,15 +22,6 @@ namespace HexDvergrAllies.Core.Monoscripts
             LavaImmune = ashlands;
         }
 
-        internal void ApplyDamageModifiers(
-            ref HitData.DamageModifiers modifiers)
-        {
-            if (FireImmune)
-            {
-                modifiers.m_fire = HitData.DamageModifier.Immune;
-            }
-        }
-
         /// <summary>
         /// Returning false drops the hit, used here for lava on lava-immune companions.
         /// </summary>

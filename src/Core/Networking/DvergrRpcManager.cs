@@ -6,7 +6,7 @@ using UnityEngine;
 namespace HexDvergrAllies.Core.Networking
 {
     // Central registry for all Dvergr ZRPC handlers.
-    internal static partial class DvergrRpcManager
+    internal static class DvergrRpcManager
     {
         // Companion management
         internal const string HireRpc = "HexDvergrHire";

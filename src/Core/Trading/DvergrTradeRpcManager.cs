@@ -12,7 +12,7 @@ namespace HexDvergrAllies.Core.Trading
     /// then changes its own inventory and reports back. Handlers that must run on the server return
     /// early elsewhere.
     /// </summary>
-    internal static partial class DvergrTradeRpcManager
+    internal static class DvergrTradeRpcManager
     {
         /// <summary>
         /// The extractor count is saved as a world global key, so it survives restarts and is

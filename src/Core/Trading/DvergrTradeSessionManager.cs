@@ -35,7 +35,6 @@ namespace HexDvergrAllies.Core.Trading
         /// store keeps its session alive.
         /// </summary>
         private const float SessionTimeout = 30f;
-        private const float HeartbeatInterval = 5f;
 
         private static float _lastHeartbeatTime;
 
@@ -73,25 +72,6 @@ namespace HexDvergrAllies.Core.Trading
                 AccessTools.Method(
                     typeof(ZRoutedRpc),
                     "GetServerPeerID"));
-
-        internal static void RequestOpen(Trader trader)
-        {
-            // A client opens only one trader at a time. Further requests are ignored until Close.
-            if (_waitingForApproval || _sessionApproved)
-                return;
-
-            _currentTrader =
-                trader.GetComponent<ZNetView>()
-                    .GetZDO()
-                    .m_uid;
-
-            _waitingForApproval = true;
-
-            ZRoutedRpc.instance.InvokeRoutedRPC(
-                GetServerPeerID(ZRoutedRpc.instance),
-                OpenRequestRpc,
-                _currentTrader);
-        }
 
         internal static void Close()
         {
@@ -135,11 +115,6 @@ namespace HexDvergrAllies.Core.Trading
 
             session.LastActivity = Time.time;
             return true;
-        }
-
-        internal static bool IsTrading(ZDOID traderZdoId)
-        {
-            return _sessions.ContainsKey(traderZdoId);
         }
 
         internal static void Update()

@@ -60,38 +60,8 @@ internal static partial class DvergrTraderManager
         }
     }
 
-    internal static bool IsDvergrTrader(Trader trader)
-    {
-        if (!trader)
-        {
-            return false;
-        }
-
-        Humanoid humanoid = trader.GetComponent<Humanoid>();
-        return humanoid != null && humanoid.GetFaction() == Character.Faction.Dverger;
-    }
-
-    /// <summary>
-    /// Any trade item using the MeadTasty prefab is treated as the pact.
-    /// </summary>
-    internal static bool IsForgePact(Trader.TradeItem item) =>
-        item != null && item.m_prefab && item.m_prefab.gameObject.name == "MeadTasty";
-
     internal static bool IsAshlandsFlametal(Trader.TradeItem item) =>
         item != null && item.m_prefab && item.m_prefab.gameObject.name == "FlametalNew";
-
-    internal static string GetForgePactPaymentName()
-    {
-        // Returns the shared item name, because that is what Inventory.CountItems matches.
-        GameObject prefab = ObjectDB.instance.GetItemPrefab("MeadTasty");
-        if (!prefab)
-        {
-            return null;
-        }
-
-        ItemDrop itemDrop = prefab.GetComponent<ItemDrop>();
-        return itemDrop ? itemDrop.m_itemData.m_shared.m_name : null;
-    }
 
     internal static string GetAshlandsPaymentName()
     {
@@ -144,39 +114,6 @@ internal static partial class DvergrTraderManager
 
         // The listed price is 0. The real cost is two of the pact item, checked here.
         return player.GetInventory().CountItems(paymentName) >= 2;
-    }
-
-    internal static bool CanAffordAshlandsFlametal(Player player)
-    {
-        if (!player)
-        {
-            return false;
-        }
-
-        string paymentName = GetAshlandsPaymentName();
-        return !string.IsNullOrEmpty(paymentName) && player.GetInventory().CountItems(paymentName) >= 1;
-    }
-
-    internal static string GetPaymentTrophy(Inventory inventory)
-    {
-        // Returns the first trophy, in MistlandsTrophyPrefabs order, that the inventory holds, or
-        // null when it holds none.
-        foreach (string materialName in PrefabHelper.MistlandsTrophyPrefabs)
-        {
-            GameObject prefab = ObjectDB.instance.GetItemPrefab(materialName);
-            if (!prefab)
-            {
-                continue;
-            }
-
-            string shownName = prefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
-            if (inventory.CountItems(shownName) > 0)
-            {
-                return shownName;
-            }
-        }
-
-        return null;
     }
 
     private static void AddForgePact(Trader trader)

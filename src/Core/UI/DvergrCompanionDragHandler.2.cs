@@ -34,19 +34,5 @@ namespace HexDvergrAllies.Core.UI
             // the panel from jumping on the first drag.
             _pointerOffset = _target.anchoredPosition - pointerPosition;
         }
-
-        public void OnDrag(PointerEventData eventData)
-        {
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                    _target.parent as RectTransform,
-                    eventData.position,
-                    eventData.pressEventCamera,
-                    out Vector2 pointerPosition))
-            {
-                return;
-            }
-
-            _target.anchoredPosition = pointerPosition + _pointerOffset;
-        }
     }
 }

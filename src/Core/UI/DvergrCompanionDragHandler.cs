@@ -9,5 +9,18 @@ namespace HexDvergrAllies.Core.UI
     /// </summary>
     internal sealed partial class DvergrCompanionDragHandler : MonoBehaviour, IBeginDragHandler, IDragHandler
     {
+        public void OnDrag(PointerEventData eventData)
+        {
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(
+                _target.parent as RectTransform,
+                eventData.position,
+                eventData.pressEventCamera,
+                out Vector2 localPoint))
+            {
+                return;
+            }
+
+            _target.anchoredPosition = localPoint + _pointerOffset;
+        }
     }
 }

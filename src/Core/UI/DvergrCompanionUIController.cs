@@ -29,28 +29,8 @@ namespace HexDvergrAllies.Core.UI
         private static TMPro.TMP_InputField _nameInput;
         private static Button _renameButton;
         private static Button _unhireButton;
-        private static bool _nameEdited;
 
         internal static bool IsVisible => _window && _window.activeSelf;
-
-        internal static void Toggle()
-        {
-            if (IsVisible)
-            {
-                Close();
-                return;
-            }
-
-            // Opening is refused while another menu, text input, console or map is up. Closing
-            // always works.
-            if (Menu.IsVisible() || InventoryGui.IsVisible() || StoreGui.IsVisible() ||
-                TextInput.IsVisible() || Console.IsVisible() || Minimap.IsOpen())
-            {
-                return;
-            }
-
-            Open();
-        }
 
         private static void Open()
         {
@@ -284,18 +264,6 @@ namespace HexDvergrAllies.Core.UI
 
             // Built hidden. Open refreshes the contents before showing it.
             _window.SetActive(false);
-        }
-
-        private static void ToggleCompanionMode()
-        {
-            Player player = Player.m_localPlayer;
-            if (!DvergrCompanionManager.TryGetHiredCompanionZDO(player, out _))
-                return;
-
-            DvergrCompanionModeManager.RequestRemoteToggleMode(player);
-            // Re-enabled by the next RefreshCompanionInfo, which Update runs each frame while the
-            // window is visible.
-            _modeButton.interactable = false;
         }
 
         private static void RefreshCompanionInfo()

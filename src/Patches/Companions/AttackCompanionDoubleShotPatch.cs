@@ -7,9 +7,6 @@ namespace HexDvergrAllies.Patches.Companions
     [HarmonyPatch(typeof(Attack), nameof(Attack.FireProjectileBurst))]
     internal static partial class AttackCompanionDoubleShotPatch
     {
-        private static readonly AccessTools.FieldRef<Attack, Humanoid> CharacterField = AccessTools.FieldRefAccess<Attack, Humanoid>("m_character");
-        private static readonly AccessTools.FieldRef<Attack, ItemDrop.ItemData> WeaponField = AccessTools.FieldRefAccess<Attack, ItemDrop.ItemData>("m_weapon");
-
         /// <summary>
         /// Hired Dverger companions firing the arbalest shoot two projectiles per burst. The
         /// original count is kept in __state.

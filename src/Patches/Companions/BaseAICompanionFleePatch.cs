@@ -6,7 +6,7 @@ using UnityEngine;
 namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.Flee))]
-    internal static partial class BaseAICompanionFleePatch
+    internal static class BaseAICompanionFleePatch
     {
         /// <summary>
         /// Hired companions never flee on the client that owns them. Non-MonsterAI and non-owners

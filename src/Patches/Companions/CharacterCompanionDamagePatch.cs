@@ -5,7 +5,7 @@ using HexDvergrAllies.Core.Features.Progression;
 namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
-    internal static partial class CharacterCompanionDamagePatch
+    internal static class CharacterCompanionDamagePatch
     {
         /// <summary>
         /// Friendly fire and protected starter characters take no damage. __state is defaulted

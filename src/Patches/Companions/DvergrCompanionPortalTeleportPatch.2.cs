@@ -35,4 +35,17 @@ internal static partial class DvergrCompanionPortalTeleportPatch
         internal readonly List<CompanionState> Companions =
             new List<CompanionState>();
     }
+
+    [HarmonyPatch(
+        typeof(Player),
+        "UpdateTeleport")]
+    [HarmonyPrefix]
+    private static void UpdateTeleportPrefix(
+        Player __instance,
+        out bool __state)
+    {
+        // Captures whether a teleport was in progress before this update, so the postfix can
+        // detect the tick where it ends.
+        __state = __instance.IsTeleporting();
+    }
 }

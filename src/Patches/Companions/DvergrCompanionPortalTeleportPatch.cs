@@ -24,18 +24,6 @@ namespace HexDvergrAllies.Patches.Companions
         [HarmonyPatch(
             typeof(Player),
             nameof(Player.UpdateTeleport))]
-        [HarmonyPrefix]
-        private static void UpdateTeleportPrefix(
-            Player __instance,
-            out bool __state)
-        {
-            // Records the teleport state before the update, so the postfix can see it change.
-            __state = __instance.IsTeleporting();
-        }
-
-        [HarmonyPatch(
-            typeof(Player),
-            nameof(Player.UpdateTeleport))]
         [HarmonyPostfix]
         private static void UpdateTeleportPostfix(
             Player __instance,

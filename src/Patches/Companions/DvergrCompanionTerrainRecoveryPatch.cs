@@ -11,7 +11,7 @@ namespace HexDvergrAllies.Patches.Companions
     /// away or stops closing the gap. Only the owner of the network view moves it.
     /// </summary>
     [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI))]
-    internal static partial class DvergrCompanionTerrainRecoveryPatch
+    internal static class DvergrCompanionTerrainRecoveryPatch
     {
         private sealed class RecoveryState
         {

@@ -5,7 +5,7 @@ namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI))]
 
-    internal static partial class MonsterAICompanionBehaviorPatch
+    internal static class MonsterAICompanionBehaviorPatch
     {
         /// <summary>
         /// As a prefix, behavior changes apply before this tick's UpdateAI logic.

@@ -4,7 +4,7 @@ using HexDvergrAllies.Core.Companions;
 namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch(typeof(Player), nameof(Player.SetLocalPlayer))]
-    internal static partial class PlayerCompanionPinPatch
+    internal static class PlayerCompanionPinPatch
     {
         private static void Postfix(Player __instance)
         {

@@ -4,7 +4,7 @@ using HexDvergrAllies.Core.Companions;
 namespace HexDvergrAllies.Patches.Companions
 {
     [HarmonyPatch(typeof(Player), nameof(Player.Update))]
-    internal static partial class ShipCompanionBoardingPatch
+    internal static class ShipCompanionBoardingPatch
     {
         private static void Postfix(Player __instance)
         {

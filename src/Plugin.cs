@@ -116,7 +116,7 @@ namespace HexDvergrAllies
 
             Config.Save();
             // Null when Awake failed before creating the Harmony instance.
-            _harmonyInstance?.UnpatchSelf();
+            _harmonyInstance?.UnpatchAll(PluginGuid);
             _harmonyInstance = null;
             HexLocalizationManager.Shutdown();
             Instance = null;

@@ -163,3 +163,11 @@ namespace BepInEx.Logging
         public void LogError(object data) => Log(LogLevel.Error, data);
     }
 }
+
+namespace BepInEx.Bootstrap
+{
+    /// <summary>The plug-in loader; the project only imports its namespace.</summary>
+    public static class Chainloader
+    {
+    }
+}

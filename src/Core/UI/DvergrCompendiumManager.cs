@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using HarmonyLib;
+using HexDvergrAllies.Core.Companions;
 using HexDvergrAllies.Core.Features.Progression;
 using HexDvergrAllies.Core.HexLocalization;
 using UnityEngine;

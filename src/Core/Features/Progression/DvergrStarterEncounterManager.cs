@@ -376,7 +376,7 @@ internal sealed class DvergrStarterEncounterManager : MonoBehaviour
             {
                 // The pin sits 14 units from the stored point in one of eight 45-degree sectors.
                 // For example, sector 2 gives an angle of π/2 and an offset of (0, 0, 14).
-                Vector3 position = new(x, y, z)
+                Vector3 position = new Vector3(x, y, z)
                     + new Vector3(Mathf.Cos(sector * Mathf.PI / 4f), 0f,
                         Mathf.Sin(sector * Mathf.PI / 4f)) * 14f;
                 // save is false, so the pin is not written to the player's map data and is

@@ -1,0 +1,29 @@
+// Stand-in for the game (Valheim): holds only what this project uses.
+// A zone (sector) coordinate: two shorts, hashable and comparable.
+using System;
+
+public struct Vector2s : IEquatable<Vector2s>
+{
+    public static readonly Vector2s zero = new Vector2s(0, 0);
+
+    public short x;
+    public short y;
+
+    public Vector2s(int x, int y)
+    {
+        this.x = (short)x;
+        this.y = (short)y;
+    }
+
+    public bool Equals(Vector2s other) => x == other.x && y == other.y;
+
+    public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
+
+    public override int GetHashCode() => (x << 16) ^ (ushort)y;
+
+    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
+
+    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
+
+    public override string ToString() => "(" + x + ", " + y + ")";
+}

@@ -9,7 +9,7 @@ namespace HexDvergrAllies.Patches
     [HarmonyPatch(
         typeof(StoreGui),
         nameof(StoreGui.UpdateBuyButton))]
-    internal static partial class
+    internal static class
         StoreGuiForgePactBuyButtonPatch
     {
         /// <summary>

@@ -1,11 +1,24 @@
 using HarmonyLib;
 using HexDvergrAllies.Core.Trading;
-using UnityEngine;
 
-namespace HexDvergrAllies.Patches
+namespace HexDvergrAllies.Patches;
+
+/// <summary>
+/// Closes the Dvergr trade session when the trader window hides.
+/// </summary>
+[HarmonyPatch(typeof(StoreGui), "Hide")]
+internal static class StoreGuiTradeSessionPatch
 {
-    internal static partial class
-        StoreGuiTradeSessionPatch
+    /// <summary>
+    /// As a prefix, this reads the trader as it stands before vanilla Hide runs.
+    /// </summary>
+    private static void Prefix(Trader ___m_trader)
     {
+        if (!___m_trader || !DvergrTraderManager.IsDvergrTrader(___m_trader))
+        {
+            return;
+        }
+
+        DvergrTradeSessionManager.Close();
     }
 }

@@ -10,7 +10,8 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Center = 514
+        Center = 514,
+        MidlineLeft = 4097
     }
 
     public enum TextWrappingModes

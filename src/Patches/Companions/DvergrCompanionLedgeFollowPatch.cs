@@ -8,7 +8,7 @@ namespace HexDvergrAllies.Patches.Companions
     [HarmonyPatch(
         typeof(MonsterAI),
         nameof(MonsterAI.UpdateAI))]
-    internal static partial class
+    internal static class
         DvergrCompanionLedgeFollowPatch
     {
         /// <summary>

@@ -1,14 +1,18 @@
 using HarmonyLib;
 using HexDvergrAllies.Core.Companions;
+using UnityEngine;
 
-namespace HexDvergrAllies.Patches.Companions
+namespace HexDvergrAllies.Patches.Companions;
+
+/// <summary>
+/// Runs after the physics update of every Humanoid, not only companions.
+/// </summary>
+[HarmonyPatch(typeof(Humanoid), nameof(Humanoid.CustomFixedUpdate))]
+internal static class HumanoidCompanionAttackAnimationPatch
 {
-    /// <summary>
-    /// Runs for every Humanoid after its fixed update. UpdateAttackAnimation does any filtering.
-    /// </summary>
-    internal static partial class HumanoidCompanionAttackAnimationPatch
+    [HarmonyPostfix]
+    private static void Postfix(Humanoid __instance)
     {
+        DvergrCompanionBehaviorManager.UpdateAttackAnimation(__instance);
     }
-
-
 }

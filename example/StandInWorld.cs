@@ -83,6 +83,7 @@ namespace HexDvergrAllies.Example
             main.AddComponent<TextsDialog>();
             main.AddComponent<TextInput>();
             main.AddComponent<GameCamera>();
+            main.AddComponent<UnifiedPopup>();
             main.SetActive(true);
             zones.RegisterLocation(temple, Vector3.zero, true);
             zones.LocationsGenerated = true;
@@ -95,6 +96,8 @@ namespace HexDvergrAllies.Example
         {
             Player player = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), position, Quaternion.identity).GetComponent<Player>();
             player.SetPlayerID(playerId, name);
+            // Loading the character (Player.Load) restores its saved health into the body's ZDO.
+            player.SetHealth(player.GetMaxHealth());
             if (local)
             {
                 PlayerProfile profile = new PlayerProfile();

@@ -339,6 +339,12 @@ namespace BepInEx.Configuration
 
         private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
+        /// <summary>Equal when the main key and the modifiers match, as BepInEx compares shortcuts.</summary>
+        public override bool Equals(object obj) =>
+            obj is KeyboardShortcut other && MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
+
+        public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (hash, key) => hash * 31 + (int)key);
+
         public override string ToString()
         {
             return MainKey == KeyCode.None ? "" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));

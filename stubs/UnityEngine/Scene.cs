@@ -120,7 +120,8 @@ namespace UnityEngine
     /// Instantiate's copy: the GameObject with its children and components. Each component is created anew (its
     /// field initialisers run) and gets the original's fields, except [NonSerialized] ones and delegates, which keep
     /// the new instance's own values; references to objects inside the copied hierarchy point to their copies;
-    /// lists, arrays and plain [Serializable] classes are copied; other references are shared. Awake (and OnEnable) then run on each copied component of an active copy.
+    /// lists, arrays and plain [Serializable] classes are copied; other collections (dictionaries, sets), which Unity
+    /// does not serialize, keep the new instance's own; other references are shared. Awake (and OnEnable) then run on each copied component of an active copy.
     /// </summary>
     internal static class Cloner
     {
@@ -309,7 +310,8 @@ namespace UnityEngine
                 return true;
             }
 
-            // Anything else (dictionaries, sets, plain classes) is shared with the original.
+            // Dictionaries, sets and other collections keep the new instance's own; plain classes are shared.
+            if (value is IEnumerable) return false;
             copied = value;
             return true;
         }

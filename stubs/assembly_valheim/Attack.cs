@@ -173,14 +173,13 @@ public class Attack
         return hit;
     }
 
-    /// <summary>Hits every object within the radius around the point in front of the attacker.</summary>
+    /// <summary>Hits every object within the radius around the point in front of the attacker; each is damaged
+    /// as it is found, not through the hit-point list.</summary>
     public void DoAreaAttack()
     {
-        m_hitPoints.Clear();
         Transform attacker = m_character.transform;
         Vector3 center = GetAttackOrigin() + attacker.forward * m_attackRange;
         checkHits(Projectile.OverlapSphere(center, m_attackRadius));
-        DamageHitPoints();
 
         void checkHits(Collider[] hits)
         {
@@ -196,7 +195,7 @@ public class Attack
                     continue;
                 }
 
-                AddHitPoint(m_hitPoints, hitObject, collider, collider.transform.position);
+                hitObject.GetComponent<IDestructible>()?.Damage(CreateHitData(collider.transform.position));
             }
         }
     }

@@ -19,9 +19,6 @@ public class PrivateArea : MonoBehaviour
     private readonly List<long> m_permitted = new List<long>();
     private float m_flashTime = -1f;
 
-    /// <summary>How often a damaged object inside alerted this ward (the game alerts the ward's faction).</summary>
-    private int m_alertCount;
-
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -148,7 +145,13 @@ public class PrivateArea : MonoBehaviour
         if (!(attacker is Player) || HaveLocalAccess())
             return;
 
-        m_alertCount++;
         FlashShield(false);
+        // The ward's faction around it is alerted.
+        foreach (Character character in Character.GetAllCharacters())
+        {
+            if (character.GetFaction() == m_ownerFaction && character.GetBaseAI() &&
+                Vector3.Distance(character.transform.position, transform.position) <= m_radius * 2f)
+                character.GetBaseAI().SetAlerted(true);
+        }
     }
 }

@@ -24,9 +24,11 @@ namespace HexDvergrAllies.Tests
         /// <summary>Ends the current world, if any, and starts a new one; returns its local player.</summary>
         internal static Player NewWorld()
         {
+            // BepInEx's own objects (the plug-in's and the main-thread helper's) outlive a world, as in the game.
             foreach (GameObject gameObject in Object.FindObjectsByType<GameObject>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             {
-                if (gameObject && gameObject.transform.parent == null && gameObject != Plugin.gameObject)
+                if (gameObject && gameObject.transform.parent == null && gameObject != Plugin.gameObject
+                    && !gameObject.GetComponent<BepInEx.ThreadingHelper>())
                 {
                     Object.Destroy(gameObject);
                 }

@@ -57,11 +57,12 @@ namespace HexDvergrAllies.Core.UI
         {
             // Labels are relocalized on every refresh so a language change shows without
             // rebuilding the window.
-            _recallButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text =
+            // Open refreshes it while hidden, so inactive children count.
+            _recallButton.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text =
                 HexLocalizationManager.Localize("$hex_dvergr_get_over_here");
-            _renameButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text =
+            _renameButton.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text =
                 HexLocalizationManager.Localize("$hex_dvergr_rename");
-            _unhireButton.GetComponentInChildren<TMPro.TextMeshProUGUI>().text =
+            _unhireButton.GetComponentInChildren<TMPro.TextMeshProUGUI>(true).text =
                 HexLocalizationManager.Localize("$hex_dvergr_break_pact");
             _window.transform.Find("CompanionPanel/CompanionTitle")
                 .GetComponent<TMPro.TextMeshProUGUI>().text =

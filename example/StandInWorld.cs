@@ -141,7 +141,10 @@ namespace HexDvergrAllies.Example
 
         private static GameObject CharacterPrefab<T>(string name, Character.Faction faction, string displayName) where T : Character
         {
-            GameObject prefab = Prefab(name, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(T));
+            GameObject prefab = Prefab(name, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZNetView), typeof(T), typeof(ZSyncAnimation));
+            prefab.GetComponent<CapsuleCollider>().center = new Vector3(0f, 1f, 0f);
+            GameObject visual = new GameObject("Visual", typeof(Animator));
+            visual.transform.SetParent(prefab.transform, false);
             if (typeof(T) != typeof(Player))
             {
                 prefab.AddComponent<MonsterAI>();

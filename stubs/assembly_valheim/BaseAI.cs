@@ -1,7 +1,7 @@
 // Stand-in for the game (Valheim, assembly_valheim): holds only what HexDvergrAllies uses.
 // A creature's brain: each physics step on the owner runs UpdateAI. Moving means setting the character's move
 // direction; there is no navigation mesh, so every point counts as reachable and paths are straight lines.
-// Characters of different factions are enemies.
+// Characters of different factions are enemies, except that a boss fights only players and what players spawn.
 using System;
 using UnityEngine;
 
@@ -60,6 +60,12 @@ public class BaseAI : MonoBehaviour
         if (a == null || b == null || a == b)
         {
             return false;
+        }
+
+        if (a.GetFaction() == Character.Faction.Boss || b.GetFaction() == Character.Faction.Boss)
+        {
+            Character.Faction other = a.GetFaction() == Character.Faction.Boss ? b.GetFaction() : a.GetFaction();
+            return other == Character.Faction.Players || other == Character.Faction.PlayerSpawned;
         }
 
         return a.GetFaction() != b.GetFaction();

@@ -1,6 +1,7 @@
 // Stand-in for the game (Valheim): holds only what this project uses.
 // A ship: it keeps the players aboard (those inside its trigger volume); the local ship is the
-// one the local player is aboard.
+// one the local player is aboard. The engine stand-in sends no trigger events, so each physics step the ship
+// checks which players stand inside its trigger colliders' bounds.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -18,6 +19,23 @@ public class Ship : MonoBehaviour
     private void OnDestroy()
     {
         s_currentShips.Remove(this);
+    }
+
+    private void FixedUpdate()
+    {
+        foreach (Player player in Player.GetAllPlayers())
+        {
+            bool inside = false;
+            foreach (Collider trigger in GetComponentsInChildren<Collider>(false))
+                inside |= trigger.enabled && trigger.isTrigger && trigger.bounds.Contains(player.transform.position);
+            if (inside != m_players.Contains(player))
+            {
+                if (inside)
+                    OnTriggerEnter(player.GetComponent<Collider>());
+                else
+                    OnTriggerExit(player.GetComponent<Collider>());
+            }
+        }
     }
 
     private void OnTriggerEnter(Collider collider)

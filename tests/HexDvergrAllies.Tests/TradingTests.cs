@@ -145,6 +145,7 @@ namespace HexDvergrAllies.Tests
             SetBiome(Heightmap.Biome.Mistlands);
             ZDOID otherTrader = GameHost.SpawnDvergr(new Vector3(1.5f, 36f, 10f)).GetComponent<ZNetView>().GetZDO().m_uid;
             ZNetPeer other = AddPeer(2002L, new Vector3(0f, 36f, 10f));
+            // Another player's extractor purchase holds the server's one pending slot, so ours waits in its queue.
             other.InvokeRoutedRPC(ZNet.GetUID(), "HexDvergrTradeOpen", otherTrader);
             other.InvokeRoutedRPC(ZNet.GetUID(), "HexDvergrBuyRequest", otherTrader, (int)DvergrPurchaseType.Extractor, 7L);
             ZRoutedRpc.RoutedRPCData authorized = other.m_receivedRPCs.Last();

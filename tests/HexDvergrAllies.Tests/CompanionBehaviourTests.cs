@@ -175,11 +175,12 @@ namespace HexDvergrAllies.Tests
         }
 
         [Fact]
-        public void InADungeonALostCompanionIsBroughtBackAndTargetsWhatItCanReach()
+        public void InADungeonALostCompanionIsBroughtBackAndSkipsSleepingTargets()
         {
             Player player = GameHost.NewWorld();
             Set(HexDvergrAlliesConfiguration.CompanionDungeonFollowRecoveryDelay, 3f);
             Character companion = Hire(player, GameHost.SpawnDvergr(new Vector3(1.5f, 36f, 0f)));
+            // The owner stands on a platform, the companion 3 m below it, where walking does not help.
             Box(new Vector3(0f, 5002.5f, 20f), new Vector3(10f, 1f, 10f));
             player.transform.position = new Vector3(0f, 5003f, 20f);
             companion.transform.position = new Vector3(0.3f, 5000f, 20f);
@@ -192,7 +193,7 @@ namespace HexDvergrAllies.Tests
             Character sleeper = Creature("Draugr", Character.Faction.Undead, new Vector3(2f, 5003f, 20f));
             MonsterAI sleeperAI = sleeper.gameObject.AddComponent<MonsterAI>();
             sleeperAI.m_sleeping = true;
-            sleeperAI.enabled = false;
+            sleeperAI.enabled = false; // asleep, it does nothing
             Character awake = Creature("Draugr", Character.Faction.Undead, new Vector3(-4f, 5003f, 22f));
             GameLoop.RunFrames(60);
             Assert.Same(awake, companion.GetComponent<MonsterAI>().GetTargetCreature());
@@ -203,7 +204,7 @@ namespace HexDvergrAllies.Tests
         {
             Player player = GameHost.NewWorld();
             Character companion = Hire(player, GameHost.SpawnDvergr(new Vector3(1.5f, 36f, 0f)));
-            Box(new Vector3(0f, 35.5f, 0f), new Vector3(20f, 1f, 20f));
+            Box(new Vector3(0f, 35.5f, 0f), new Vector3(20f, 1f, 20f)); // solid shore ground
             GameObject ship = new GameObject("Karve", typeof(Ship));
             ship.transform.position = new Vector3(0f, 36f, 10f);
             Box(ship.transform.position, new Vector3(4f, 4f, 12f), ship.transform).isTrigger = true;

@@ -66,7 +66,7 @@ namespace HexDvergrAllies.Patches
                 return false;
             }
 
-            // A shortcut press offers to break the pact; neither it nor an alt press opens a trade.
+            // A shortcut or alt press is left to companion handling, so no trade opens.
             if (
                 HexDvergrAlliesConfiguration
                     .CompanionInteractionShortcut

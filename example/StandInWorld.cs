@@ -54,12 +54,28 @@ namespace HexDvergrAllies.Example
                 objectDb.m_items.Add(ItemPrefab(item));
             }
 
+            // The Dvergr's own weapons: an arbalest that shoots bolts and a mace.
+            GameObject arbalest = WeaponPrefab("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow,
+                new HitData.DamageTypes { m_pierce = 40f },
+                new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = Prefab("bolt", typeof(Projectile)) });
+            arbalest.GetComponent<ItemDrop>().m_itemData.m_shared.m_aiAttackRange = 30f;
+            GameObject mace = WeaponPrefab("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon,
+                new HitData.DamageTypes { m_blunt = 15f }, new Attack());
+            objectDb.m_items.Add(arbalest);
+            objectDb.m_items.Add(mace);
+
             ZNetScene scene = main.AddComponent<ZNetScene>();
             scene.m_prefabs.AddRange(objectDb.m_items);
             scene.m_prefabs.Add(CharacterPrefab<Player>("Player", Character.Faction.Players, "Player"));
-            scene.m_prefabs.Add(CharacterPrefab<Humanoid>("Dverger", Character.Faction.Dverger, "$enemy_dvergr"));
-            scene.m_prefabs.Add(CharacterPrefab<Humanoid>("DvergerAshlands", Character.Faction.Dverger, "$enemy_dvergr"));
-            scene.m_prefabs.Add(Prefab("Player_tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone)));
+            foreach (string dvergr in new[] { "Dverger", "DvergerAshlands" })
+            {
+                GameObject prefab = CharacterPrefab<Humanoid>(dvergr, Character.Faction.Dverger, "$enemy_dvergr");
+                prefab.GetComponent<Humanoid>().m_defaultItems = new[] { arbalest, mace };
+                scene.m_prefabs.Add(prefab);
+            }
+
+            // Use at a grave reaches its TombStone, which opens the Container itself.
+            scene.m_prefabs.Add(Prefab("Player_tombstone", typeof(ZNetView), typeof(TombStone), typeof(Container)));
             foreach (string piece in new[] { "wood_pole2", "wood_roof_45", "fire_pit" })
             {
                 scene.m_prefabs.Add(Prefab(piece, typeof(ZNetView), typeof(Piece), typeof(WearNTear)));
@@ -78,7 +94,7 @@ namespace HexDvergrAllies.Example
             main.AddComponent<Console>();
             main.AddComponent<MessageHud>();
             main.AddComponent<Minimap>();
-            main.AddComponent<StoreGui>();
+            main.AddComponent<StoreGui>().m_coinPrefab = objectDb.GetItemPrefab("Coins").GetComponent<ItemDrop>();
             main.AddComponent<InventoryGui>();
             main.AddComponent<TextsDialog>();
             main.AddComponent<TextInput>();
@@ -136,6 +152,17 @@ namespace HexDvergrAllies.Example
             item.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             item.m_shared.m_maxStackSize = name == "Coins" ? 999 : 50;
             item.m_dropPrefab = prefab;
+            return prefab;
+        }
+
+        private static GameObject WeaponPrefab(string name, ItemDrop.ItemData.ItemType type, HitData.DamageTypes damage, Attack attack)
+        {
+            GameObject prefab = ItemPrefab(name);
+            ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_itemType = type;
+            shared.m_maxStackSize = 1;
+            shared.m_damages = damage;
+            shared.m_attack = attack;
             return prefab;
         }
 

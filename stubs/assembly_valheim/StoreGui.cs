@@ -51,7 +51,9 @@ public class StoreGui : MonoBehaviour
 
         m_buyButton = NewButton("BuyButton", "$store_buy");
         m_buyButton.gameObject.AddComponent<UITooltip>();
+        m_buyButton.onClick.AddListener(OnBuyItem);
         m_sellButton = NewButton("SellButton", "$store_sell");
+        m_sellButton.onClick.AddListener(OnSellItem);
 
         GameObject list = new GameObject("ItemList", typeof(RectTransform));
         list.transform.SetParent(m_rootPanel.transform, false);

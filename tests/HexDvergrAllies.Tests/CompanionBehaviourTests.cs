@@ -78,18 +78,9 @@ namespace HexDvergrAllies.Tests
             Player player = GameHost.NewWorld();
             Set(HexDvergrAlliesConfiguration.CompanionAttackSpeedMultiplier, 3f);
             Humanoid companion = (Humanoid)Hire(player, GameHost.SpawnDvergr(new Vector3(1.5f, 36f, 0f)));
-            GameObject bolt = new GameObject("bolt", typeof(Projectile));
-            GameObject arbalest = new GameObject("CrossbowArbalest", typeof(ItemDrop));
-            ItemDrop.ItemData weapon = arbalest.GetComponent<ItemDrop>().m_itemData;
-            weapon.m_dropPrefab = arbalest;
-            weapon.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
-            weapon.m_shared.m_aiAttackRange = 30f;
-            weapon.m_shared.m_aiAttackInterval = 6f;
-            weapon.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = bolt };
-            companion.GetInventory().AddItem(weapon);
-            companion.EquipItem(weapon);
+            companion.GetCurrentWeapon().m_shared.m_aiAttackInterval = 6f;
             Creature("Greyling", Character.Faction.ForestMonsters, new Vector3(10f, 36f, 0f));
-            Func<int> bolts = () => Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Length - 1;
+            Func<int> bolts = () => Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Length;
 
             RunUntil(() => bolts() > 0, 3f);
             float firstShot = Time.time;

@@ -161,7 +161,7 @@ namespace HexDvergrAllies.Tests
             player.transform.position = gravePosition + Vector3.forward * 5f;
             GameLoop.RunFrames(1);
 
-            grave.Interact(player, false, false);
+            player.Interact(grave.gameObject, false, false);
             GameLoop.RunFrames(2);
 
             Character revived = Starter();
@@ -192,7 +192,7 @@ namespace HexDvergrAllies.Tests
             Assert.True(DvergrCompanionState.IsHired(other));
             player.transform.position = grave.transform.position + Vector3.forward;
             GameLoop.RunFrames(1);
-            grave.Interact(player, false, false);
+            player.Interact(grave.gameObject, false, false);
             GameLoop.RunFrames(2);
 
             Assert.Equal("You already have a Dvergr companion or a pending pact.", GameHost.LastMessage());
@@ -205,14 +205,14 @@ namespace HexDvergrAllies.Tests
             Player player = BuildCamp();
             Character starter = Starter();
             Hire(player, starter);
-            ItemDrop.ItemData weapon = Weapon(starter);
+            List<ItemDrop.ItemData> weapons = ((Humanoid)starter).GetInventory().GetAllItems();
 
             Game.instance.GetPlayerProfile().IncrementEnemyStat("$enemy_gdking");
             GameLoop.RunFrames(60, 0.1f);
 
             Assert.Equal(2, starter.GetComponent<ZNetView>().GetZDO().GetInt("hex_starter_tier"));
             Assert.Equal(470f, starter.GetMaxHealth());
-            Assert.Equal(95f, weapon.m_shared.m_damages.m_pierce);
+            Assert.Equal(new[] { 95f, 35f }, new[] { weapons[0].m_shared.m_damages.m_pierce, weapons[1].m_shared.m_damages.m_blunt });
             Assert.EndsWith(" · 3", starter.GetHoverName());
         }
 
@@ -342,13 +342,6 @@ namespace HexDvergrAllies.Tests
             GameLoop.RunFrames(3);
             Assert.False(starter);
             return Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Single();
-        }
-
-        private static ItemDrop.ItemData Weapon(Character dvergr)
-        {
-            ItemDrop.ItemData weapon = ((Humanoid)dvergr).GetInventory().AddItem("DvergrNeedle", 1, 1, 0, 0L, "");
-            weapon.m_shared.m_damages.m_pierce = 30f;
-            return weapon;
         }
 
         /// <summary>

@@ -157,7 +157,7 @@ namespace HexDvergrAllies.Tests
             Buy(3);
             GameLoop.RunFrame();
             Assert.False(StoreGui.instance.m_buyButton.interactable);
-            Buy(3);
+            StoreGui.instance.BuySelectedItem();
 
             object[] response = authorized.m_parameters;
             other.InvokeRoutedRPC(ZNet.GetUID(), "HexDvergrBuyComplete",
@@ -244,17 +244,21 @@ namespace HexDvergrAllies.Tests
         {
             Player player = GameHost.NewWorld();
             SetBiome(Heightmap.Biome.Mistlands);
-            Character starter = GameHost.SpawnDvergr(Near);
-            // The camp marks the Dvergr as its starter once it has spawned.
-            starter.GetComponent<ZNetView>().GetZDO().Set("hex_starter_dvergr", true);
             ObjectDB.instance.GetItemPrefab("TrophySeeker").GetComponent<ItemDrop>().m_itemData.m_shared.m_value = 20;
             Give(player, "TrophySeeker", 1);
-            StoreGui.instance.m_coinPrefab = ObjectDB.instance.GetItemPrefab("Coins").GetComponent<ItemDrop>();
+            player.Interact(GameHost.SpawnDvergr(Near).gameObject, false, false);
+            StoreGui.instance.m_sellButton.onClick.Invoke();
+            Assert.Equal(new[] { 0, 20 }, new[] { "TrophySeeker", "Coins" }.Select(item => Count(player, item)));
+            StoreGui.instance.Hide();
+            Give(player, "TrophySeeker", 1);
 
+            Character starter = GameHost.SpawnDvergr(new Vector3(0f, 36f, 1.5f));
+            // The camp marks the Dvergr as its starter once it has spawned.
+            starter.GetComponent<ZNetView>().GetZDO().Set("hex_starter_dvergr", true);
             player.Interact(starter.gameObject, false, false);
             Assert.Equal(new[] { "Forge Pact" }, Enumerable.Range(0, Rows().Count).Select(Name));
-            StoreGui.instance.OnSellItem();
-            Assert.Equal(new[] { 1, 0 }, new[] { "TrophySeeker", "Coins" }.Select(item => Count(player, item)));
+            StoreGui.instance.m_sellButton.onClick.Invoke();
+            Assert.Equal(new[] { 1, 20 }, new[] { "TrophySeeker", "Coins" }.Select(item => Count(player, item)));
             GameLoop.RunFrame();
             Assert.False(StoreGui.instance.m_sellButton.interactable);
         }
@@ -302,11 +306,13 @@ namespace HexDvergrAllies.Tests
             return ZNetScene.instance.CreateObject(zdo).GetComponent<Character>();
         }
 
-        /// <summary>Selects a row of the open store and presses its buy button.</summary>
+        /// <summary>Selects a row of the open store and clicks its buy button, which the next frame has lit.</summary>
         private static void Buy(int row)
         {
             StoreGui.instance.SelectItem(row, false);
-            StoreGui.instance.OnBuyItem();
+            GameLoop.RunFrame();
+            Assert.True(StoreGui.instance.m_buyButton.interactable);
+            StoreGui.instance.m_buyButton.onClick.Invoke();
         }
 
         private static int Count(Player player, string item)

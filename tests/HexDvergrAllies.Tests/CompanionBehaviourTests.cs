@@ -130,6 +130,8 @@ namespace HexDvergrAllies.Tests
             Assert.Equal(health, companion.GetHealth());
             Hit(companion, null, 50f, type: (HitData.HitType)21);
             Assert.Equal(health, companion.GetHealth());
+            companion.Damage(new HitData { m_hitType = (HitData.HitType)21, m_damage = new HitData.DamageTypes { m_pierce = 50f } });
+            Assert.Equal(health, companion.GetHealth());
             Hit(companion, null, 10f);
             Assert.Equal(health - 10f, companion.GetHealth());
         }
@@ -214,6 +216,16 @@ namespace HexDvergrAllies.Tests
             GameLoop.RunFrame();
             Assert.False(DvergrCompanionShipManager.IsPassenger(companion));
             Assert.True(Vector3.Distance(new Vector3(-0.75f, 36.1f, -2f), companion.transform.position) < 0.2f);
+            Assert.Same(player.gameObject, companion.GetComponent<MonsterAI>().GetFollowTarget());
+
+            // A ship that sinks under them lets its passengers go to follow their owner again.
+            ship.transform.position = new Vector3(0f, 36f, 10f);
+            player.transform.position = new Vector3(0f, 36.5f, 10f);
+            GameLoop.RunFrames(65);
+            Assert.True(DvergrCompanionShipManager.IsPassenger(companion));
+            Object.Destroy(ship);
+            GameLoop.RunFrame();
+            Assert.False(DvergrCompanionShipManager.IsPassenger(companion));
             Assert.Same(player.gameObject, companion.GetComponent<MonsterAI>().GetFollowTarget());
         }
 

@@ -22,7 +22,7 @@ internal static class DvergrCompanionDamageManager
         if (view == null || !view.IsValid() || !view.IsOwner()) return;
         if (DvergrCompanionBehaviorManager.IsImmuneToDamage(character, hit))
         {
-            hit.m_damage.m_damage = 0f;
+            hit.ApplyModifier(0f);
             return;
         }
         if (DvergrCompanionState.IsHired(character))

@@ -96,7 +96,7 @@ internal static class DvergrCompanionDungeonFollowManager
         // fight, so the companion is not pulled out of it.
         bool hasCurrentCombatTarget = target &&
             Mathf.Abs(target.transform.position.y - owner.transform.position.y) < 2.5f &&
-            distance < 12f &&
+            Vector3.Distance(character.transform.position, target.transform.position) < 12f &&
             CanSee(ai, target);
         if (!shouldFollow || hasCurrentCombatTarget)
         {

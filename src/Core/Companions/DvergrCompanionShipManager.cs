@@ -75,8 +75,8 @@ internal static partial class DvergrCompanionShipManager
 
         // A ship change also covers leaving a ship (ship becomes null). The old passengers are
         // released and placed ashore before the new ship is tracked, and seat numbering starts
-        // again at zero.
-        if (ship != _currentShip)
+        // again at zero. Compared by reference, since a destroyed ship equals null to Unity.
+        if (!ReferenceEquals(ship, _currentShip))
         {
             DisembarkAll();
             _currentShip = ship;

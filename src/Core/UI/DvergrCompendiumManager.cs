@@ -88,6 +88,7 @@ namespace HexDvergrAllies.Core.UI
             }
             else
             {
+                companion = null;
                 text.AppendLine(HexLocalizationManager.Localize("$hex_dvergr_compendium_no_starter"));
             }
 

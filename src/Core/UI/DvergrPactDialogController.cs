@@ -10,7 +10,8 @@ namespace HexDvergrAllies.Core.UI
     {
         /// <summary>
         /// Guards against stacking a second confirmation. Only the yes and no callbacks below reset
-        /// it.
+        /// it. It counts only while a popup is shown, so one closed some other way, such as by
+        /// leaving the world, blocks nothing.
         /// </summary>
         private static bool _confirmationPending;
 
@@ -25,7 +26,7 @@ namespace HexDvergrAllies.Core.UI
             if (!player || !character)
                 return false;
 
-            if (_confirmationPending)
+            if (_confirmationPending && UnifiedPopup.IsVisible())
             {
                 HexLog.LogInfo("[Dvergr Companion] Break Pact confirmation already pending.");
                 return false;

@@ -18,6 +18,7 @@ internal static class CharacterCompanionCleanupPatch
         DvergrCompanionDungeonFollowManager.RemoveCharacter(__instance);
 
         DvergrCompanionFollowManager.RemoveCharacter(__instance);
+        CharacterCompanionCollisionPatch.RemoveCharacter(__instance);
 
         MonsterAI monsterAI =
             __instance.GetComponent<MonsterAI>();

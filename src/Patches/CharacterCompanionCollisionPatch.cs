@@ -19,6 +19,11 @@ internal static class CharacterCompanionCollisionPatch
     private static readonly Dictionary<Character, bool> _collisionStates = new();
     private static CapsuleCollider _playerCollider;
 
+    internal static void RemoveCharacter(Character character)
+    {
+        _collisionStates.Remove(character);
+    }
+
     private static void Postfix(Character __instance)
     {
         Player localPlayer = Player.m_localPlayer;

@@ -222,14 +222,14 @@ namespace HexDvergrAllies.Core.Companions
             // this player is moved.
             if (companionId == ZDOID.None)
             {
-                var playerId64 = playerZdo.GetLong(ZDOVars.s_playerID, 0L);
-                if (playerId64 == 0L)
+                var ownerPlayerId = playerZdo.GetLong(ZDOVars.s_playerID, 0L);
+                if (ownerPlayerId == 0L)
                 {
                     return;
                 }
 
                 // Fall back to the first companion hired by this player.
-                var hiredCompanions = DvergrPersistentOwnership.GetHiredCompanions(playerId64);
+                var hiredCompanions = DvergrPersistentOwnership.GetHiredCompanions(ownerPlayerId);
                 if (hiredCompanions.Count == 0)
                 {
                     return;

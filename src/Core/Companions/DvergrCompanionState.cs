@@ -11,7 +11,7 @@ internal static partial class DvergrCompanionState
     internal const string HiredKey = "HexDvergr_IsHired";
     internal const string OwnerKey = "HexDvergr_HiredBy";
     internal const string HomeKey = "HexDvergr_HomePosition";
-    internal const string HasHomeKeyBeenSaved = "HexDvergr_HomeSaved";
+    internal const string HomeSavedKey = "HexDvergr_HomeSaved";
     internal const string NameKey = "HexDvergr_Name";
     internal const string ModeKey = "HexDvergr_Mode";
     internal const string PendingModeTeleportKey = "HexDvergr_PendingModeTeleport";
@@ -28,7 +28,7 @@ internal static partial class DvergrCompanionState
 
     internal static bool HasHome(ZDO zdo)
     {
-        return zdo.GetBool(HasHomeKeyBeenSaved, false);
+        return zdo.GetBool(HomeSavedKey, false);
     }
 
     /// <summary>

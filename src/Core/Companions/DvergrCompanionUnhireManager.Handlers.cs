@@ -224,7 +224,7 @@ internal static partial class DvergrCompanionUnhireManager
         zdo.Set("HexDvergr_HiredBy", 0L);
 
         // Object.Destroy takes effect at the end of the frame, not immediately.
-        RemoveCompanion(character);
+        RemoveCompanionComponent(character);
 
         DvergrCompanionManager.RemoveHireCache(ownerPlayerId, zdo.m_uid, true);
 

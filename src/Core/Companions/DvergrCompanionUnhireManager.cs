@@ -28,8 +28,8 @@ namespace HexDvergrAllies.Core.Companions
             {
                 return;
             }
-            ZNetView components = character.GetComponent<ZNetView>();
-            if (!components || !components.IsValid())
+            ZNetView view = character.GetComponent<ZNetView>();
+            if (!view || !view.IsValid())
             {
                 if (HexDvergrAlliesConfiguration.EnableDebugLogs.Value)
                 {
@@ -39,9 +39,9 @@ namespace HexDvergrAllies.Core.Companions
             }
             if (HexDvergrAlliesConfiguration.EnableDebugLogs.Value)
             {
-                HexLog.LogInfo($"[Dvergr Companion] Sending unhire RPC: DvergrZDO={components.GetZDO().m_uid}, PlayerZDO={player.GetZDOID()}");
+                HexLog.LogInfo($"[Dvergr Companion] Sending unhire RPC: DvergrZDO={view.GetZDO().m_uid}, PlayerZDO={player.GetZDOID()}");
             }
-            components.InvokeRPC("HexDvergrUnhire", player.GetZDOID());
+            view.InvokeRPC("HexDvergrUnhire", player.GetZDOID());
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace HexDvergrAllies.Core.Companions
             HexLog.LogInfo($"[Dvergr Companion] Returned home: Dvergr={character.name}, ZDO={zdo.m_uid}, From={previousPosition}, To={homePosition}, Distance={distance:F2}");
         }
 
-        private static void RemoveCompanion(Character character)
+        private static void RemoveCompanionComponent(Character character)
         {
             if (character.TryGetComponent(out DvergrCompanionComponent component))
             {

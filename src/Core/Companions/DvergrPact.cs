@@ -92,9 +92,9 @@ namespace HexDvergrAllies.Core.Companions
                 // Covers a lost acknowledgement. If the companion record already shows the hire
                 // for this character, the commit landed, so it is recorded and reported as
                 // success.
-                ZDO freshly = ZDOMan.instance.GetZDO(grant.Companion);
-                if (freshly != null && DvergrCompanionState.IsHired(freshly) &&
-                    DvergrCompanionState.GetOwnerPlayerId(freshly) == pair.Key)
+                ZDO companionZdo = ZDOMan.instance.GetZDO(grant.Companion);
+                if (companionZdo != null && DvergrCompanionState.IsHired(companionZdo) &&
+                    DvergrCompanionState.GetOwnerPlayerId(companionZdo) == pair.Key)
                 {
                     RecordAccepted(grant);
                     Reply(grant.Peer, grant.Player, grant.Companion, grant.Request, true);

@@ -136,7 +136,7 @@ internal static class DvergrStarterRevivalManager
             z.Set(IdentityKey, grave.GetString(IdentityKey)); z.Set(DvergrStarterBalanceService.TierKey, grave.GetInt(DvergrStarterBalanceService.TierKey));
             z.Set(DvergrCompanionState.NameKey, grave.GetString(DvergrCompanionState.NameKey)); z.Set(DvergrCompanionState.OwnerKey, character);
             z.Set(DvergrCompanionState.HiredKey, true); z.Set(DvergrCompanionState.HomeKey, home);
-            z.Set(DvergrCompanionState.HasHomeKeyBeenSaved, true); z.Set(DvergrCompanionState.ModeKey, (int)DvergrCompanionMode.Companion);
+            z.Set(DvergrCompanionState.HomeSavedKey, true); z.Set(DvergrCompanionState.ModeKey, (int)DvergrCompanionMode.Companion);
             revived.GetComponent<MonsterAI>().ResetPatrolPoint(); DvergrCompanionManager.InitializeCompanion(characterComponent);
             // Update runs before SetHealth so that "full" means the restored tier's max health.
             DvergrStarterBalanceService.Update(characterComponent); characterComponent.SetHealth(characterComponent.GetMaxHealth());

@@ -75,7 +75,7 @@ namespace HexDvergrAllies.Core.Companions
             MonsterAI monsterAI)
         {
             // Unhired characters keep the scan interval passed in.
-            Character character = ((UnityEngine.Component)monsterAI)
+            Character character = monsterAI
                 .GetComponent<Character>();
 
             if (!character || !DvergrCompanionState.IsHired(character))
@@ -109,7 +109,7 @@ namespace HexDvergrAllies.Core.Companions
 
             CompanionStates.Add(character, state);
 
-            ZNetView nview = ((UnityEngine.Component)character)
+            ZNetView nview = character
                 .GetComponent<ZNetView>();
 
             if (nview != null &&
@@ -149,7 +149,7 @@ namespace HexDvergrAllies.Core.Companions
             if (monsterAI == null)
                 return;
 
-            Character companion = ((UnityEngine.Component)monsterAI).GetComponent<Character>();
+            Character companion = monsterAI.GetComponent<Character>();
 
             if (companion == null)
                 return;
@@ -157,7 +157,7 @@ namespace HexDvergrAllies.Core.Companions
             if (!DvergrCompanionState.IsHired(companion))
                 return;
 
-            ZNetView nview = ((UnityEngine.Component)companion).GetComponent<ZNetView>();
+            ZNetView nview = companion.GetComponent<ZNetView>();
 
             if (nview == null)
                 return;
@@ -182,7 +182,7 @@ namespace HexDvergrAllies.Core.Companions
 
             float followDistance = Vector3.Distance(
                 followTarget.transform.position,
-               ((UnityEngine.Component) companion).transform.position);
+               companion.transform.position);
 
             // At or within 15 world units nothing happens. Beyond that the event is only logged,
             // and only with debug logs on.
@@ -324,7 +324,7 @@ namespace HexDvergrAllies.Core.Companions
                 multiplier = 1f;
 
             bool inAttack =
-                ((Character)humanoid).InAttack();
+                humanoid.InAttack();
 
             // Speed is scaled only during an attack, and other animations play at the captured
             // speed. For example, a captured 1.0 with multiplier 1.5 gives 1.5 while attacking and

@@ -45,7 +45,7 @@ namespace HexDvergrAllies.Core.Companions
                 return;
             }
             // The player must stand within 2 units of the companion.
-            if (Vector3.Distance(player.transform.position, character.transform.position) > 2f)
+            if (Vector3.Distance(player.transform.position, character.transform.position) > DvergrTraderManager.InteractionDistance)
             {
                 return;
             }

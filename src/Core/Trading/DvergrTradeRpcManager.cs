@@ -572,12 +572,12 @@ namespace HexDvergrAllies.Core.Trading
 
                 long peer = request.Peer;
 
-                var visual =
+                var currentPeer =
                     ZNet.instance.GetPeer(peer);
 
                 // The host has no peer entry, so its own UID counts as connected.
                 if (peer != ZNet.GetUID() &&
-                    visual == null)
+                    currentPeer == null)
                 {
                     HexLog.LogWarning(
                         $"[Dvergr Trade] Queued purchase skipped: Peer disconnected={peer}");
@@ -615,7 +615,7 @@ namespace HexDvergrAllies.Core.Trading
                 var player = ZDOMan.instance
                     .GetZDO(peer == ZNet.GetUID()
                         ? ZNet.instance.LocalPlayerCharacterID
-                        : visual.m_characterID);
+                        : currentPeer.m_characterID);
 
                 if (player == null ||
                     Vector3.Distance(

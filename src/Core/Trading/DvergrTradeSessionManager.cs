@@ -170,13 +170,13 @@ namespace HexDvergrAllies.Core.Trading
             string reason = "$hex_dvergr_store_unavailable";
 
             var traderZdo = ZDOMan.instance.GetZDO(traderZdoId);
-            var visual = ZNet.instance.GetPeer(sender);
+            var peer = ZNet.instance.GetPeer(sender);
 
             if (traderZdo == null)
             {
                 reason = "$hex_dvergr_store_unavailable";
             }
-            else if (sender != ZNet.GetUID() && visual == null)
+            else if (sender != ZNet.GetUID() && peer == null)
             {
                 reason = "$hex_dvergr_store_unavailable";
             }
@@ -187,7 +187,7 @@ namespace HexDvergrAllies.Core.Trading
 
                 var playerZdoId = sender == ZNet.GetUID()
                     ? ZNet.instance.LocalPlayerCharacterID
-                    : visual.m_characterID;
+                    : peer.m_characterID;
 
                 var playerZdo = ZDOMan.instance.GetZDO(playerZdoId);
 

@@ -43,9 +43,9 @@ internal static class DvergrStarterBalanceConfig
         // blunt. It is built once and cached.
         if (tier == DvergrStarterTier.DeepNorth)
         {
-            DvergrStarterTierProfile basic = Profiles[DvergrStarterTier.Ashlands];
-            return _deepNorth ??= new DvergrStarterTierProfile(basic.Health * FaderHealthMultiplier,
-                basic.ArbalestPierce * FaderBonusMultiplier, basic.MeleeBlunt * FaderBonusMultiplier);
+            DvergrStarterTierProfile ashlands = Profiles[DvergrStarterTier.Ashlands];
+            return _deepNorth ??= new DvergrStarterTierProfile(ashlands.Health * FaderHealthMultiplier,
+                ashlands.ArbalestPierce * FaderBonusMultiplier, ashlands.MeleeBlunt * FaderBonusMultiplier);
         }
         // Unknown tier values fall back to Meadows.
         return Profiles.TryGetValue(tier, out DvergrStarterTierProfile profile) ? profile : Profiles[DvergrStarterTier.Meadows];

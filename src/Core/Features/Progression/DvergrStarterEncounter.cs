@@ -240,8 +240,8 @@ namespace HexDvergrAllies.Core.Features.Progression
             // 10 and 18, while z 14 probes x = -2, 0, 2.
             for (float z = _hasWreck ? -4f : 10f; z <= 18f; z += 2f)
             {
-                float allowedChild = z <= 8f ? 4f : z >= 12f && z <= 16f ? 2f : 0f;
-                for (float x = -allowedChild; x <= allowedChild; x += 2f)
+                float halfWidth = z <= 8f ? 4f : z >= 12f && z <= 16f ? 2f : 0f;
+                for (float x = -halfWidth; x <= halfWidth; x += 2f)
                 {
                     Vector3 probe = position(x, z);
                     // Probes sit 1.5m above ground with a 1.2m radius. Terrain and characters are

@@ -44,18 +44,18 @@ internal static class DvergrStarterRevivalManager
         string identity = zdo.GetString(IdentityKey); if (string.IsNullOrEmpty(identity)) identity = Guid.NewGuid().ToString("N");
         string dvergrName = DvergrCompanionNameManager.GetCompanionName(character);
         UnityEngine.GameObject grave = UnityEngine.Object.Instantiate(prefab, character.GetCenterPoint(), character.transform.rotation);
-        ZDO grave_zdo = grave.GetComponent<ZNetView>().GetZDO();
+        ZDO graveZdo = grave.GetComponent<ZNetView>().GetZDO();
         // Persistent keeps the grave in the saved world. Tier, owner and name are copied so that
         // revival can restore them.
-        grave_zdo.Persistent = true; grave_zdo.Set(TombstoneKey, true); grave_zdo.Set(IdentityKey, identity);
-        grave_zdo.Set(DvergrStarterCharacterState.CharacterKey, player); grave_zdo.Set(DvergrCompanionState.NameKey, dvergrName);
-        grave_zdo.Set(DvergrStarterBalanceService.TierKey, zdo.GetInt(DvergrStarterBalanceService.TierKey));
+        graveZdo.Persistent = true; graveZdo.Set(TombstoneKey, true); graveZdo.Set(IdentityKey, identity);
+        graveZdo.Set(DvergrStarterCharacterState.CharacterKey, player); graveZdo.Set(DvergrCompanionState.NameKey, dvergrName);
+        graveZdo.Set(DvergrStarterBalanceService.TierKey, zdo.GetInt(DvergrStarterBalanceService.TierKey));
         grave.GetComponent<TombStone>().Setup(dvergrName, player);
         // This is set only after the grave exists. A missing prefab therefore leaves the flag
         // clear, and a later call can try again.
         zdo.Set(IdentityKey, identity); zdo.Set(DeathRecordedKey, true);
         CharacterDrop drop = character.GetComponent<CharacterDrop>(); if (drop) drop.SetDropsEnabled(false);
-        HexLog.LogInfo($"[Starter Revival] Tombstone created: Character={player}, Companion={zdo.m_uid}, Tombstone={grave_zdo.m_uid}, Identity={identity}, Tier={grave_zdo.GetInt(DvergrStarterBalanceService.TierKey)}");
+        HexLog.LogInfo($"[Starter Revival] Tombstone created: Character={player}, Companion={zdo.m_uid}, Tombstone={graveZdo.m_uid}, Identity={identity}, Tier={graveZdo.GetInt(DvergrStarterBalanceService.TierKey)}");
     }
 
     /// <summary>

@@ -26,9 +26,9 @@ internal static class DvergrMistlandsStoreManager
     {
         // Two JuteBlue cost 500 coins. The trophy's price is 0 because it is paid with four enemy
         // trophies.
-        AddOffer(trader, "JuteBlue", 2, 500, "");
+        AddOffer(trader, "JuteBlue", DvergrPricingConfig.MistlandsJuteQuantity, DvergrPricingConfig.MistlandsJuteCoinCost, "");
         AddOffer(trader, "TrophyDvergr", 1, 0,
-            HexLocalizationManager.Localize("$hex_dvergr_fallen_brother_tooltip", 4));
+            HexLocalizationManager.Localize("$hex_dvergr_fallen_brother_tooltip", DvergrPricingConfig.FallenBrotherTrophyCost));
     }
 
     private static void AddOffer(Trader trader, string prefabName, int quantity, int coins, string tooltip)
@@ -84,7 +84,7 @@ internal static class DvergrMistlandsStoreManager
         }
 
         // Trophy types can be mixed. For example, 3 of one type plus 1 of another is enough.
-        return allowedTrophies >= 4;
+        return allowedTrophies >= DvergrPricingConfig.FallenBrotherTrophyCost;
     }
 
     internal static bool PurchaseFallenBrother(Player player)
@@ -105,7 +105,7 @@ internal static class DvergrMistlandsStoreManager
 
         // Removes from each allowed type in list order until four are taken. For example, 1 of A
         // and 5 of B removes 1 A and 3 B.
-        int remaining = 4;
+        int remaining = DvergrPricingConfig.FallenBrotherTrophyCost;
         foreach (string name in AllowedPaymentNames())
         {
             int count = Mathf.Min(remaining, inventory.CountItems(name));
@@ -122,7 +122,7 @@ internal static class DvergrMistlandsStoreManager
         }
 
         player.ShowPickupMessage(item.m_itemData, 1);
-        HexLog.LogInfo($"[Dvergr Trade] Fallen brother trophy purchased for {4} allowed enemy trophies.");
+        HexLog.LogInfo($"[Dvergr Trade] Fallen brother trophy purchased for {DvergrPricingConfig.FallenBrotherTrophyCost} allowed enemy trophies.");
         return true;
     }
 }

@@ -219,7 +219,7 @@ namespace HexDvergrAllies.Core.Trading
                 _purchaseCount + 1;
 
             int sapCost =
-                _purchaseCount >= 2 ? 10 : 0;
+                _purchaseCount >= DvergrPricingConfig.FreeExtractorPurchases ? DvergrPricingConfig.ExtractorSapCost : 0;
 
             ZRoutedRpc.instance.InvokeRoutedRPC(
                 sender,
@@ -449,7 +449,7 @@ namespace HexDvergrAllies.Core.Trading
                         _purchaseCount + 1;
 
                     int nextSapCost =
-                        _purchaseCount >= 2 ? 10 : 0;
+                        _purchaseCount >= DvergrPricingConfig.FreeExtractorPurchases ? DvergrPricingConfig.ExtractorSapCost : 0;
 
                     ZRoutedRpc.instance.InvokeRoutedRPC(
                         sender,
@@ -640,8 +640,8 @@ namespace HexDvergrAllies.Core.Trading
                 int sapCost =
                     request.PurchaseType ==
                     (int)DvergrPurchaseType.Extractor &&
-                    _purchaseCount >= 2
-                    ? 10
+                    _purchaseCount >= DvergrPricingConfig.FreeExtractorPurchases
+                    ? DvergrPricingConfig.ExtractorSapCost
                     : 0;
 
                 // The pending fields are set before the response is sent. OnBuyComplete matches
@@ -780,9 +780,9 @@ namespace HexDvergrAllies.Core.Trading
             }
 
             // One payment item buys 10 flametal.
-            int outputAmount = 10;
+            int outputAmount = DvergrPricingConfig.AshlandsFlametalQuantity;
 
-            int paymentAmount = 1;
+            int paymentAmount = DvergrPricingConfig.AshlandsMoltenCoreCost;
 
             if (inventory.CountItems(
                     paymentName,

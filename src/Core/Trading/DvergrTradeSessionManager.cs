@@ -287,7 +287,7 @@ namespace HexDvergrAllies.Core.Trading
             if (!trader ||
                 Vector3.Distance(
                     Player.m_localPlayer.transform.position,
-                    trader.transform.position) > 2f ||
+                    trader.transform.position) > DvergrTraderManager.InteractionDistance ||
                 trader.m_items.Count == 0)
             {
                 ZRoutedRpc.instance.InvokeRoutedRPC(

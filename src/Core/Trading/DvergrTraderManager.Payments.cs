@@ -81,7 +81,7 @@ internal static partial class DvergrTraderManager
         }
 
         // One Molten Core buys the stack of 10 Flametal, matching the tooltip.
-        int required = 1;
+        int required = DvergrPricingConfig.AshlandsMoltenCoreCost;
 
         return player.GetInventory()
             .CountItems(paymentName) >= required;

@@ -113,7 +113,7 @@ internal static partial class DvergrTraderManager
         }
 
         // The listed price is 0. The real cost is two of the pact item, checked here.
-        return player.GetInventory().CountItems(paymentName) >= 2;
+        return player.GetInventory().CountItems(paymentName) >= DvergrPricingConfig.ForgePactCost;
     }
 
     private static void AddForgePact(Trader trader)
@@ -205,9 +205,9 @@ internal static partial class DvergrTraderManager
         trader.m_items.Add(new Trader.TradeItem
         {
             m_prefab = flametalNewDrop,
-            m_stack = 10,
+            m_stack = DvergrPricingConfig.AshlandsFlametalQuantity,
             m_price = 0,
-            m_tooltip = HexLocalizationManager.Localize("$hex_dvergr_flametal_tooltip", 1, 10),
+            m_tooltip = HexLocalizationManager.Localize("$hex_dvergr_flametal_tooltip", DvergrPricingConfig.AshlandsMoltenCoreCost, DvergrPricingConfig.AshlandsFlametalQuantity),
             // A null EffectList makes Trader.StartTrade dereference its Effect array.
             m_buyPlayerEffects = new()
         });

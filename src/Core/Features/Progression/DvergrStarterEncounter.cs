@@ -41,7 +41,7 @@ namespace HexDvergrAllies.Core.Features.Progression
         /// Also true when the search ran to the end without a site, so callers can stop ticking. A
         /// failure counts as finished until a different ZoneSystem instance appears.
         /// </summary>
-        internal bool IsFinished => _spawnFailed || ((bool)_world
+        internal bool IsFinished => _spawnFailed || (_world
             && (_world.GetGlobalKey(CompleteKey) || _world.GetGlobalKey(DvergrStarterCharacterState.DoneKey(_characterId))
                 || (_searched && _search == null && !_hasPosition)));
 

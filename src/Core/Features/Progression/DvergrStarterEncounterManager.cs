@@ -42,7 +42,7 @@ internal sealed class DvergrStarterEncounterManager : MonoBehaviour
     internal static int PactCost(Character character)
     {
         // Starters cost 0 and every other companion costs 2.
-        return IsStarter(character) ? 0 : 2;
+        return IsStarter(character) ? 0 : DvergrPricingConfig.ForgePactCost;
     }
     internal static string PactPrice(Character character)
     {
@@ -330,7 +330,7 @@ internal sealed class DvergrStarterEncounterManager : MonoBehaviour
     private static long ConnectedCharacterId(ZDOID playerId)
     {
         bool connected = Player.m_localPlayer
-            && ((Character)Player.m_localPlayer).GetZDOID() == playerId;
+            && Player.m_localPlayer.GetZDOID() == playerId;
         foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             connected |= peer.IsReady() && peer.m_characterID == playerId;
         ZDO source = ZDOMan.instance.GetZDO(playerId);

@@ -12,6 +12,6 @@ internal static class CharacterHoverTextPatch
     /// </summary>
     private static bool Prefix(Character __instance, ref string __result)
     {
-        return DvergrHoverTextManager.Init(__instance, out __result);
+        return DvergrHoverTextManager.ResolveHoverText(__instance, out __result);
     }
 }

@@ -20,9 +20,9 @@ namespace HexDvergrAllies.Core.UI
             // silently.
             if (_pendingMode.HasValue)
             {
-                if (DvergrCompanionManager.TryGetHiredCompanionZDO(player, out ZDO editingCompanion) &&
-                    editingCompanion.m_uid == _pendingModeCompanion &&
-                    DvergrCompanionState.GetMode(editingCompanion) == _pendingMode.Value)
+                if (DvergrCompanionManager.TryGetHiredCompanionZDO(player, out ZDO hiredCompanion) &&
+                    hiredCompanion.m_uid == _pendingModeCompanion &&
+                    DvergrCompanionState.GetMode(hiredCompanion) == _pendingMode.Value)
                 {
                     player.Message(MessageHud.MessageType.Center,
                         _pendingMode.Value == DvergrCompanionMode.Sentry

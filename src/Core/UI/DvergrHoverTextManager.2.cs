@@ -5,8 +5,8 @@ using UnityEngine;
 namespace HexDvergrAllies.Core.UI
 {
     /// <summary>
-    /// Init returns false when it set the hover text itself, and true to let default hover text
-    /// run.
+    /// ResolveHoverText returns false when it set the hover text itself, and true to let default
+    /// hover text run.
     /// </summary>
     internal static partial class DvergrHoverTextManager
     {

@@ -9,7 +9,7 @@ namespace HexDvergrAllies.Core.UI
         /// Returning false means hoverText is final. Returning true with null text leaves the
         /// caller's default hover text in place.
         /// </summary>
-        internal static bool Init(Character character, out string hoverText)
+        internal static bool ResolveHoverText(Character character, out string hoverText)
         {
             // Hired companions show no hover text at all.
             if (DvergrCompanionState.IsHired(character))
@@ -18,14 +18,14 @@ namespace HexDvergrAllies.Core.UI
                 return false;
             }
 
-            if (ShowTraderText(character, out hoverText))
+            if (TryGetTraderText(character, out hoverText))
                 return false;
 
             hoverText = null;
             return true;
         }
 
-        private static bool ShowTraderText(Character character, out string hoverText)
+        private static bool TryGetTraderText(Character character, out string hoverText)
         {
             hoverText = null;
             Trader trader = character.GetComponent<Trader>();

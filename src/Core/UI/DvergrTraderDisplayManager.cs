@@ -132,15 +132,15 @@ namespace HexDvergrAllies.Core.UI
             bool biomeChanged =
                 currentBiome != _lastBiome;
 
-            string reasonTextLanguage =
+            string selectedLanguage =
                 Localization.instance.GetSelectedLanguage();
 
             bool languageChanged =
-                reasonTextLanguage != _lastLanguage;
+                selectedLanguage != _lastLanguage;
 
             // Cached here, not in UpdatePaymentPanel, so a language switch counts as changed for
             // exactly one frame.
-            _lastLanguage = reasonTextLanguage;
+            _lastLanguage = selectedLanguage;
 
             // Starter vendor text is rewritten every frame. Other traders change it only on a
             // biome or language change.

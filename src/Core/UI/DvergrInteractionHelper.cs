@@ -1,3 +1,4 @@
+using HexDvergrAllies.Core.Trading;
 using UnityEngine;
 
 namespace HexDvergrAllies.Core.UI
@@ -8,7 +9,7 @@ namespace HexDvergrAllies.Core.UI
         {
             // Inclusive 2-unit straight-line distance between transform origins, with height
             // counted.
-            return Vector3.Distance(player.transform.position, character.transform.position) <= 2f;
+            return Vector3.Distance(player.transform.position, character.transform.position) <= DvergrTraderManager.InteractionDistance;
         }
     }
 }

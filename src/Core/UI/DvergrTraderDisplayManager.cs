@@ -355,7 +355,7 @@ namespace HexDvergrAllies.Core.UI
                     ) +
                     "</b></color>\n" +
                     $"<size=85%>" +
-                    $"{HexLocalizationManager.Localize("$hex_dvergr_flametal_description", 1, 10)}" +
+                    $"{HexLocalizationManager.Localize("$hex_dvergr_flametal_description", DvergrPricingConfig.AshlandsMoltenCoreCost, DvergrPricingConfig.AshlandsFlametalQuantity)}" +
                     "</size>";
 
                 return;

@@ -29,13 +29,13 @@ internal static class BaseAIIsEnemyPatch
             return true;
         }
 
-        bool hostileMobVersusDvergr =
+        bool dvergrVersusPlayer =
             a.GetFaction() == Character.Faction.Dverger
             && b.IsPlayer()
             || b.GetFaction() == Character.Faction.Dverger
             && a.IsPlayer();
 
-        if (!hostileMobVersusDvergr)
+        if (!dvergrVersusPlayer)
         {
             return true;
         }

@@ -35,7 +35,7 @@ namespace HexDvergrAllies.Patches
                 typeof(Projectile),
                 "FindHitObject");
 
-            MethodInfo helper = AccessTools.Method(
+            MethodInfo isProtected = AccessTools.Method(
                 typeof(ProjectileDoAOEPatch),
                 nameof(IsProtectedDvergr));
 
@@ -160,7 +160,7 @@ namespace HexDvergrAllies.Patches
 
                     new CodeInstruction(
                         OpCodes.Call,
-                        helper),
+                        isProtected),
 
                     new CodeInstruction(
                         OpCodes.Brtrue,

@@ -28,26 +28,26 @@ internal static partial class StoreGuiCanAffordPatch
 
         Inventory inventory = Player.m_localPlayer.GetInventory();
         string trophyName = DvergrTraderManager.GetPaymentTrophy(inventory);
-        GameObject itemPrefab = ObjectDB.instance.GetItemPrefab("Sap");
-        if (!itemPrefab)
+        GameObject sapPrefab = ObjectDB.instance.GetItemPrefab("Sap");
+        if (!sapPrefab)
         {
             return false;
         }
 
-        ItemDrop resin = itemPrefab.GetComponent<ItemDrop>();
-        if (!resin)
+        ItemDrop sapDrop = sapPrefab.GetComponent<ItemDrop>();
+        if (!sapDrop)
         {
             return false;
         }
 
         // CountItems matches on the shared display token, so the token is read from the Sap prefab
         // rather than using its object name.
-        string resinName = resin.m_itemData.m_shared.m_name;
+        string sapName = sapDrop.m_itemData.m_shared.m_name;
 
         // Needs both a trophy and enough sap. With a sap cost of 3 and 2 sap held, this is false;
         // with a cost of 0, a trophy alone is enough.
         return trophyName != null
-            && inventory.CountItems(resinName, -1, true)
+            && inventory.CountItems(sapName, -1, true)
                >= DvergrTradeRpcManager.CurrentSapCost;
     }
 }

@@ -40,28 +40,28 @@ namespace HexDvergrAllies.Patches
             Character trader =
                 ___m_trader.GetComponent<Character>();
 
-            bool already =
+            bool alreadyHasCompanion =
                 DvergrCompanionManager
                     .HasHiredCompanion(player);
 
-            bool afford =
+            bool canAfford =
                 DvergrTraderManager
                     .CanAffordForgePact(
                         player,
                         trader);
 
-            __instance.m_buyButton.interactable = afford;
+            __instance.m_buyButton.interactable = canAfford;
 
             // The tooltip checks the one-companion limit first. The missing-requirement text
             // appears only when the player has no companion and cannot afford the pact; otherwise
             // the tooltip is blank.
             __instance.m_buyButton
                 .GetComponent<UITooltip>()
-                .m_text = already
+                .m_text = alreadyHasCompanion
                     ? Localization.instance
                         .Localize(
                             "$hex_dvergr_one_companion_only")
-                    : afford
+                    : canAfford
                         ? ""
                         : Localization.instance
                             .Localize(

@@ -61,7 +61,7 @@ namespace HexDvergrAllies.Patches
                 __instance.transform.position,
                 trader.transform.position);
 
-            if (distance > 2.0f)
+            if (distance > DvergrTraderManager.InteractionDistance)
             {
                 return false;
             }
